@@ -1,0 +1,9 @@
+namespace GALVETIX.Audio.Filters
+{
+	/// <summary>
+	/// Range filter.
+	/// </summary>
+	public class AudioFilterRange : AudioFilterRangeBeQuad
+	{
+	}
+}
