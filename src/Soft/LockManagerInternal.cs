@@ -4,15 +4,15 @@ using System.Text;
 using System.Diagnostics;
 using System.Threading;
 using System.Linq;
-using GALVETIX.StreamTools;
+using GALVETIX.Audio;
 using System.Runtime.CompilerServices;
 
-namespace GALVETIX.Audio
+namespace GALVETIX.Lock
 {
 	/// <summary>
 	/// Allow to synchronize threads for resources.
 	/// </summary>
-    internal static class LockManagerInternal
+    internal static class LockManager
     {
         #region Fields
         private static Dictionary<object, LockItem> m_locks = new Dictionary<object, LockItem>();
@@ -34,6 +34,10 @@ namespace GALVETIX.Audio
             return (Lock(m_audioSyncRoot, C_LOCK_WAIT_TIMEOUT, "LockAudio.AudioSyncRoot"));
         }
 
+        public static LockItem Lock(object obj)
+        {
+            return (Lock(obj, C_LOCK_WAIT_TIMEOUT, obj.GetType().Name));
+        }
         public static LockItem Lock(object obj, string description)
         {
             return (Lock(obj, C_LOCK_WAIT_TIMEOUT, description));

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Threading;
 
-namespace GALVETIX.Audio.Dvsi
+namespace GALVETIX.Audio.DvsiDongle
 {
   class AudioCoderDvsi : IDisposable
   {

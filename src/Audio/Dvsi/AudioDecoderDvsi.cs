@@ -1,9 +1,9 @@
 using System;
 using GALVETIX.Audio.Properties;
 
-namespace GALVETIX.Audio.Dvsi
+namespace GALVETIX.Audio.DvsiDongle
 {
-  public class AudioDecoderDvsi : AudioDecoder
+  public class AudioDecoderDvsiDongle : AudioDecoder
   {
     private static byte[] m_silenceFrame = new byte[320];
     internal static byte[] m_errorData = null;
@@ -12,7 +12,7 @@ namespace GALVETIX.Audio.Dvsi
     private AudioDecoder m_decoderAlter = null;
     private int m_errorDataIndex;
 
-    public AudioDecoderDvsi()
+    public AudioDecoderDvsiDongle()
       : base(AudioCodecInfo.Ambe)
     {
     }
@@ -58,7 +58,7 @@ namespace GALVETIX.Audio.Dvsi
 
     protected internal override void Alloc()
     {
-      m_coder = DvsiManager.AllocCoder();
+      m_coder = DvsiDongleManager.AllocCoder();
       m_errorDataIndex = 0;
       if (m_coder == null && AudioConfig.AmbeSoftwareCodec)
       {
@@ -85,7 +85,7 @@ namespace GALVETIX.Audio.Dvsi
       }
       if (m_coder != null)
       {
-        DvsiManager.ReleaseCoder(m_coder);
+        DvsiDongleManager.ReleaseCoder(m_coder);
         m_coder = null;
       }
     }

@@ -1,15 +1,15 @@
 using System;
 
-namespace GALVETIX.Audio.Dvsi
+namespace GALVETIX.Audio.DvsiDongle
 {
-  public class AudioEncoderDvsi : AudioEncoder
+  public class AudioEncoderDvsiDongle : AudioEncoder
   {
     private static readonly byte[] m_silenceFrame = { 0xF8, 0x01, 0xA9, 0x9F, 0x8C, 0xE0, 0x80 };
 
     private AudioCoderDvsi m_coder = null;
     private AudioEncoder m_encoderAlter = null;
 
-    public AudioEncoderDvsi()
+    public AudioEncoderDvsiDongle()
       : base(AudioCodecInfo.Ambe)
     {
     }
@@ -44,7 +44,7 @@ namespace GALVETIX.Audio.Dvsi
 
     protected internal override void Alloc()
     {
-      m_coder = DvsiManager.AllocCoder();
+      m_coder = DvsiDongleManager.AllocCoder();
       if (m_coder == null && AudioConfig.AmbeSoftwareCodec)
       {
         m_encoderAlter = AudioCodecInfo.Ambe.GetEncoder();
@@ -70,7 +70,7 @@ namespace GALVETIX.Audio.Dvsi
       }
       if (m_coder != null)
       {
-        DvsiManager.ReleaseCoder(m_coder);
+        DvsiDongleManager.ReleaseCoder(m_coder);
         m_coder = null;
       }
     }

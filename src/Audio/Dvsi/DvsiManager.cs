@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using GALVETIX.Audio.Properties;
 
-namespace GALVETIX.Audio.Dvsi
+namespace GALVETIX.Audio.DvsiDongle
 {
-  static class DvsiManager
+  static class DvsiDongleManager
   {
     private static List<string> m_hardwarePorts = new List<string>();
     private static List<AudioCoderDvsi> m_usedCoders = new List<AudioCoderDvsi>();
@@ -46,7 +46,7 @@ namespace GALVETIX.Audio.Dvsi
       }
     }
 
-    static DvsiManager()
+    static DvsiDongleManager()
     {
       if (AudioConfig.AmbeHardwareCodec)
       {
@@ -68,7 +68,7 @@ namespace GALVETIX.Audio.Dvsi
         try
         {
           AudioReader reader = new AudioReader(Sounds.ShortBeep);
-          AudioDecoderDvsi.m_errorData = reader.Read(AudioCodecInfo.PCM8k);
+          AudioDecoderDvsiDongle.m_errorData = reader.Read(AudioCodecInfo.PCM8k);
         }
         catch { }
       }

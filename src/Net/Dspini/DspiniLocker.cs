@@ -1,5 +1,3 @@
-using GALVETIX.StreamTools;
-
 namespace GALVETIX.Audio.Dspini
 {
 	/// <summary>

@@ -2,12 +2,12 @@ namespace GALVETIX.Audio.Opus.Managed
 {
     class AudioDecoderOpus : AudioDecoder
     {
-        private GALVETIX.Audio.Opus.Managed.Concentus.Structs.OpusDecoder m_decoder;
+        private global::Concentus.Structs.OpusDecoder m_decoder;
         private short[] m_outstream;
 
         public AudioDecoderOpus(AudioCodecInfo codec) : base(codec)
         {
-            m_decoder = GALVETIX.Audio.Opus.Managed.Concentus.Structs.OpusDecoder.Create(Codec.SampleRate, 1);
+            m_decoder = new global::Concentus.Structs.OpusDecoder(Codec.SampleRate, 1);
 
             m_outstream = new short[Codec.SampleRate *120/ 1000]; //  max frame size 120 ms
 

@@ -12,8 +12,8 @@ namespace GALVETIX.Audio.Opus.Managed
         short[] m_instream;
         byte[] m_outstream;
 
-         GALVETIX.Audio.Opus.Managed.Concentus.Structs.OpusEncoder m_encoder;
-        GALVETIX.Audio.Opus.Managed.Concentus.Structs.OpusRepacketizer m_repacketizer;
+         global::Concentus.Structs.OpusEncoder m_encoder;
+        global::Concentus.Structs.OpusRepacketizer m_repacketizer;
 
         public AudioEncoderOpus(AudioCodecInfo codec) : base(codec)
         {
@@ -24,8 +24,8 @@ namespace GALVETIX.Audio.Opus.Managed
             m_outstream = new byte[1275];
             m_instream = new short[max_data_len/2];
 
-            m_encoder = GALVETIX.Audio.Opus.Managed.Concentus.Structs.OpusEncoder.Create(Codec.SampleRate, 1, GALVETIX.Audio.Opus.Managed.Concentus.Enums.OpusApplication.OPUS_APPLICATION_VOIP);
-            m_encoder.MaxBandwidth = GALVETIX.Audio.Opus.Managed.Concentus.Enums.OpusBandwidth.OPUS_BANDWIDTH_FULLBAND;
+            m_encoder = new global::Concentus.Structs.OpusEncoder(Codec.SampleRate, 1, global::Concentus.Enums.OpusApplication.OPUS_APPLICATION_VOIP);
+            m_encoder.MaxBandwidth = global::Concentus.Enums.OpusBandwidth.OPUS_BANDWIDTH_FULLBAND;
         }
         protected internal override void Alloc()
         {
