@@ -1,0 +1,76 @@
+using System;
+using Xunit;
+
+namespace GALVETIX.Audio.Tests
+{
+	public class CodecTests
+	{
+		[Fact]
+		public void FrameMathOfFixedSizeCodecAndOpus()
+		{
+			var pcma = AudioCodecInfo.GetCodec(AudioCodecInfo.C_PCMA_CODEC);
+			Assert.Equal(480, pcma.GetFrameSize(60));
+			Assert.Equal(960, pcma.GetPcmFrameSize(60));
+			Assert.Equal(TimeSpan.FromMilliseconds(60), pcma.GetFrameTime(480));
+			Assert.Equal(480u, pcma.GetTimestamp(60));
+
+			var opus = AudioCodecInfo.OpusWb;
+			Assert.Equal(0, opus.GetFrameSize(60));
+			Assert.Equal(1920, opus.GetPcmFrameSize(60));
+			Assert.Equal(2880u, opus.GetTimestamp(60));
+			Assert.Equal(AudioCodecInfo.C_OPUS_CODEC, opus.PayloadType);
+		}
+
+		[Theory]
+		[InlineData(AudioCodecInfo.C_PCMA_CODEC)]
+		[InlineData(AudioCodecInfo.C_PCMU_CODEC)]
+		public void G711RoundTripKeepsTone(byte id)
+		{
+			var codec = AudioCodecInfo.GetCodec(id);
+			var pcm = TestAudio.Tone(1000, 8000, 60);
+			var encoder = codec.GetEncoder();
+			var decoder = codec.GetDecoder();
+			var coded = encoder.Encode(pcm);
+			var decoded = decoder.Decode(coded);
+			encoder.Release();
+			decoder.Release();
+
+			Assert.Equal(480, coded.Length);
+			Assert.Equal(pcm.Length, decoded.Length);
+			var a = TestAudio.Samples(pcm);
+			var b = TestAudio.Samples(decoded);
+			for (int i = 0; i < a.Length; i++)
+			{
+				Assert.InRange(b[i] - a[i], -300, 300);
+			}
+		}
+
+		[Fact]
+		public void ReleaseReturnsCoderToPool()
+		{
+			var codec = AudioCodecInfo.GetCodec(AudioCodecInfo.C_PCMA_CODEC);
+			var encoder = codec.GetEncoder();
+			encoder.Release();
+			Assert.Same(encoder, codec.GetEncoder());
+
+			var decoder = codec.GetDecoder();
+			decoder.Release();
+			Assert.Same(decoder, codec.GetDecoder());
+		}
+
+		[Fact]
+		public void RecoderFromPcm8kToPcmaAndBackToPcm16kKeepsFrequency()
+		{
+			var pcma = AudioCodecInfo.GetCodec(AudioCodecInfo.C_PCMA_CODEC);
+			using (var toPcma = new AudioRecoder(pcma))
+			using (var toPcm16 = new AudioRecoder(AudioCodecInfo.PCM16k))
+			{
+				var alaw = toPcma.Recode(AudioCodecInfo.PCM8k, TestAudio.Tone(700, 8000, 200));
+				Assert.Equal(1600, alaw.Length);
+				var pcm = toPcm16.Recode(pcma, alaw);
+				Assert.InRange(pcm.Length, 6000, 6400);
+				Assert.InRange(TestAudio.Frequency(TestAudio.Slice(pcm, 1000, 4000), 16000), 680, 720);
+			}
+		}
+	}
+}
