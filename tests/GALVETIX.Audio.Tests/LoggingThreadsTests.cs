@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using System.Text;
+using System.Threading;
+using GALVETIX.Audio.Utils;
+using Xunit;
+
+namespace GALVETIX.Audio.Tests
+{
+	public class LoggingThreadsTests
+	{
+		private static void waitFor(Func<bool> condition)
+		{
+			var sw = Stopwatch.StartNew();
+			while (!condition())
+			{
+				Assert.True(sw.Elapsed < TimeSpan.FromSeconds(30), "timed out");
+				Thread.Sleep(10);
+			}
+		}
+
+		[Fact]
+		public void LoggerRaisesAudioEventWithExceptionChain()
+		{
+			AudioLogEventArgs got = null;
+			EventHandler<AudioLogEventArgs> handler = (s, e) => got = e;
+			AudioLogger.AudioEvent += handler;
+			try
+			{
+				AudioLogger.WriteLog(new Exception("outer", new Exception("inner")), "what failed");
+			}
+			finally
+			{
+				AudioLogger.AudioEvent -= handler;
+			}
+			Assert.Equal(AudioLogSeverity.Error, got.Severity);
+			Assert.Contains("what failed", got.Message);
+			Assert.Contains("outer", got.Message);
+			Assert.Contains("inner", got.Message);
+		}
+
+		[Fact]
+		public void ThreadManagersRunAndTraceTheirThreads()
+		{
+			var release = new ManualResetEvent(false);
+			AudioThreadManager.TraceMode = true;
+			ThreadManager.TraceMode = true;
+			try
+			{
+				var thread = AudioThreadManager.StartThread("audio-test-thread", () => release.WaitOne());
+				var task = ThreadManager.StartTask("task-test-thread", () => { release.WaitOne(); throw new Exception("swallowed"); });
+				waitFor(() => AudioThreadManager.DumpThreads().Contains("audio-test-thread"));
+				var sb = new StringBuilder();
+				waitFor(() => { sb.Clear(); ThreadManager.DumpThreads(sb); return sb.ToString().Contains("task-test-thread"); });
+
+				release.Set();
+				Assert.True(thread.Join(30000));
+				Assert.True(task.Wait(30000));
+				waitFor(() => !AudioThreadManager.DumpThreads().Contains("audio-test-thread"));
+			}
+			finally
+			{
+				release.Set();
+				AudioThreadManager.TraceMode = false;
+				ThreadManager.TraceMode = false;
+			}
+
+			int ticks = 0;
+			using (var timer = ThreadManager.CreateTimer("timer-test", () => Interlocked.Increment(ref ticks)))
+			{
+				timer.Interval = 10;
+				timer.Start();
+				waitFor(() => ticks >= 2);
+			}
+		}
+	}
+}
