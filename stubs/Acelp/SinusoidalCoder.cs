@@ -126,6 +126,11 @@ namespace Vocoder
 
 		private int strongestBin(double[] residual, int[] bins, int count)
 		{
+			double[] re = new double[C_GRID];
+			double[] im = new double[C_GRID];
+			Array.Copy(residual, re, m_samples);
+			fft(re, im);
+
 			int best = -1;
 			double bestPower = 0;
 			for (int k = 0; k < C_BINS; k++)
@@ -133,23 +138,47 @@ namespace Vocoder
 				bool near = false;
 				for (int i = 0; i < count && !near; i++)
 					near = Math.Abs(bins[i] - k) < m_minDistance;
-				if (near)
-					continue;
-				double re = 0, im = 0;
-				for (int n = 0; n < m_samples; n++)
-				{
-					int idx = (k * n) % C_GRID;
-					re += residual[n] * s_cos[idx];
-					im += residual[n] * s_sin[idx];
-				}
-				double power = re * re + im * im;
-				if (power > bestPower)
+				double power = re[k] * re[k] + im[k] * im[k];
+				if (!near && power > bestPower)
 				{
 					bestPower = power;
 					best = k;
 				}
 			}
 			return best;
+		}
+
+		/// <summary>In-place radix-2 FFT of C_GRID points</summary>
+		private static void fft(double[] re, double[] im)
+		{
+			for (int i = 1, j = 0; i < C_GRID; i++)
+			{
+				int bit = C_GRID >> 1;
+				for (; (j & bit) != 0; bit >>= 1)
+					j ^= bit;
+				j |= bit;
+				if (i < j)
+				{
+					double t = re[i]; re[i] = re[j]; re[j] = t;
+					t = im[i]; im[i] = im[j]; im[j] = t;
+				}
+			}
+			for (int len = 2; len <= C_GRID; len <<= 1)
+			{
+				int step = C_GRID / len;
+				for (int start = 0; start < C_GRID; start += len)
+					for (int k = 0; k < len / 2; k++)
+					{
+						double wr = s_cos[k * step], wi = -s_sin[k * step];
+						int a = start + k, b = a + len / 2;
+						double tr = re[b] * wr - im[b] * wi;
+						double ti = re[b] * wi + im[b] * wr;
+						re[b] = re[a] - tr;
+						im[b] = im[a] - ti;
+						re[a] += tr;
+						im[a] += ti;
+					}
+			}
 		}
 
 		/// <summary>Least squares: x ~ sum a_i*cos(w_i n) + b_i*sin(w_i n); returns a_0, b_0, a_1, b_1...</summary>
@@ -163,7 +192,7 @@ namespace Vocoder
 				basis[2 * i + 1] = new double[m_samples];
 				for (int n = 0; n < m_samples; n++)
 				{
-					int idx = (bins[i] * n) % C_GRID;
+					int idx = (bins[i] * n) & (C_GRID - 1);
 					basis[2 * i][n] = s_cos[idx];
 					basis[2 * i + 1][n] = s_sin[idx];
 				}
@@ -220,7 +249,7 @@ namespace Vocoder
 			double sum = 0;
 			for (int i = 0; i < count; i++)
 			{
-				int idx = (bins[i] * n) % C_GRID;
+				int idx = (bins[i] * n) & (C_GRID - 1);
 				sum += coef[2 * i] * s_cos[idx] + coef[2 * i + 1] * s_sin[idx];
 			}
 			return sum;
