@@ -1,7 +1,8 @@
 // Stand-in for GroovyCodecs' G.729 codec (GroovyCodecs.G729.G729Encoder/G729Decoder) as GALVETIX.Audio's
 // AudioEncoderG729/AudioDecoderG729 call it: G.729's sizes, 10 ms frames, 80 samples (160 bytes of 16-bit LE PCM
 // at 8 kHz) <-> 10 bytes. Not G.729: the shared sinusoidal coder (../Acelp/SinusoidalCoder.cs) with G.729's sizes.
-// Process takes any length; a part frame waits for the next call. Flush drops it (the stream has ended).
+// The encoder takes any length: a part frame waits for the next call, Flush (on Release to the pool) drops it.
+// The decoder keeps nothing between calls: whole frames in, PCM out.
 using System;
 using System.IO;
 using Vocoder;
@@ -28,12 +29,12 @@ namespace GroovyCodecs.G729
 	public sealed class G729Decoder
 	{
 		private readonly SinusoidalCoder m_coder = new SinusoidalCoder(80, 10);
-		private readonly FrameQueue m_pending = new FrameQueue();
 
-		/// <summary>10-byte frames -> 160 bytes of 16-bit PCM for each whole frame held</summary>
+		/// <summary>10-byte frames -> 160 bytes of 16-bit PCM each; bytes past the last whole frame are left out</summary>
 		public byte[] Process(byte[] data)
 		{
-			return m_pending.Process(data, m_coder.FrameBytes, m_coder.Decode);
+			byte[] input = data ?? new byte[0];
+			return FrameQueue.Code(input, input.Length, m_coder.FrameBytes, m_coder.Decode);
 		}
 	}
 
@@ -51,16 +52,21 @@ namespace GroovyCodecs.G729
 				Buffer.BlockCopy(data ?? new byte[0], 0, input, m_rest.Length, input.Length - m_rest.Length);
 			}
 
+			int whole = input.Length - input.Length % frameSize;
+			m_rest = new byte[input.Length - whole];
+			Buffer.BlockCopy(input, whole, m_rest, 0, m_rest.Length);
+			return Code(input, whole, frameSize, code);
+		}
+
+		public static byte[] Code(byte[] input, int length, int frameSize, Func<byte[], int, byte[]> code)
+		{
 			using (MemoryStream output = new MemoryStream())
 			{
-				int offset = 0;
-				for (; offset + frameSize <= input.Length; offset += frameSize)
+				for (int offset = 0; offset + frameSize <= length; offset += frameSize)
 				{
 					byte[] frame = code(input, offset);
 					output.Write(frame, 0, frame.Length);
 				}
-				m_rest = new byte[input.Length - offset];
-				Buffer.BlockCopy(input, offset, m_rest, 0, m_rest.Length);
 				return output.ToArray();
 			}
 		}
