@@ -91,6 +91,8 @@ namespace System.Speech.Synthesis
 
 			string args = "-b 1 --stdin --stdout" + (m_voice == null ? string.Empty : " -v " + m_voice.Id);
 			byte[] wav = ESpeak.Run(args, Encoding.UTF8.GetBytes(textToSpeak));
+			if (wav.Length == 0)
+				return;     // nothing to say: espeak-ng writes no WAV at all
 			int rate, channels;
 			double[] mono = Wave.ReadMono(wav, out rate, out channels);
 			mono = Wave.Resample(mono, rate, m_format.SamplesPerSecond);
