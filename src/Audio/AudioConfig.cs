@@ -146,7 +146,7 @@ namespace GALVETIX.Audio {
 			ret.Add("// 3 AGC Enabled; ScaleMax = 12 dB");
 			ret.Add("// 4 AGC Enabled; ScaleMax = 10 dB");
 			ret.Add("// 5 AGC Enabled; ScaleMax =  6 dB");
-			ret.Add("AMBE_TYPE = " + (m_ambeSoftwareCodec ? "0" : "1"));
+			ret.Add("AMBE_TYPE = " + (m_ambeHardwareCodec ? (m_ambeSoftwareCodec ? "2" : "1") : "0"));
 			ret.Add("// 0 Software");
 			ret.Add("// 1 USB-3000");
 			ret.Add("// 2 USB-3000 + Software");
