@@ -500,7 +500,8 @@ namespace GALVETIX.Audio
             public void Start()
             {
                 m_stream?.Clear();
-                m_recoderIn?.Reset();
+                m_recoderIn?.Dispose();
+                m_recoderIn = new AudioRecoder(m_player.m_codecPcm);
                 m_recoderOut?.Reset();
                 m_agc?.Reset();
                 m_nrd?.Reset();

@@ -33,6 +33,7 @@ namespace GALVETIX.Audio
         public AudioMixerProcessor(AudioCodecInfo codec)
         {
             m_codec = codec;
+            m_codecPcm = AudioCodecInfo.GetBestPcmCodec(m_codec.IsOpus ? AudioCodecInfo.OpusWb.SampleRate : m_codec.SampleRate);
             m_recoderOut = new AudioRecoder(m_codec);
         }
 
@@ -162,7 +163,6 @@ namespace GALVETIX.Audio
         /// </summary>
         public void Start()
         {
-            m_codecPcm = AudioCodecInfo.GetBestPcmCodec(m_codec.IsOpus ? AudioCodecInfo.OpusWb.SampleRate : m_codec.SampleRate);           
             m_timestamp = (uint)(Time.DateTimeEx.Now.Ticks & 0xFFFF);
 
             m_timer.Restart();
