@@ -48,14 +48,21 @@ namespace GALVETIX.Audio.Tests
 		[Fact]
 		public void ReleaseReturnsCoderToPool()
 		{
+			// The pool hands out its oldest coder first: other tests may have left some before this one.
 			var codec = AudioCodecInfo.GetCodec(AudioCodecInfo.C_PCMA_CODEC);
 			var encoder = codec.GetEncoder();
 			encoder.Release();
-			Assert.Same(encoder, codec.GetEncoder());
+			var encoders = new System.Collections.Generic.List<AudioEncoder>();
+			do { encoders.Add(codec.GetEncoder()); } while (encoders[encoders.Count - 1] != encoder && encoders.Count < 100);
+			Assert.Same(encoder, encoders[encoders.Count - 1]);
+			encoders.ForEach(e => e.Release());
 
 			var decoder = codec.GetDecoder();
 			decoder.Release();
-			Assert.Same(decoder, codec.GetDecoder());
+			var decoders = new System.Collections.Generic.List<AudioDecoder>();
+			do { decoders.Add(codec.GetDecoder()); } while (decoders[decoders.Count - 1] != decoder && decoders.Count < 100);
+			Assert.Same(decoder, decoders[decoders.Count - 1]);
+			decoders.ForEach(d => d.Release());
 		}
 
 		[Fact]
