@@ -13,6 +13,7 @@ namespace GALVETIX.Audio.WebRtc
 		private const float C_GAIN_FLOOR = 0.1f;
 		private const float C_NOISE_RISE = 1.02f;
 		private const int C_MEDIAN_BINS = 8;
+		private const float C_NOISE_BIAS = 2f; // the tracked minimum lies below the mean noise power
 
 		private readonly int m_frame;
 		private readonly int m_hop;
@@ -98,7 +99,7 @@ namespace GALVETIX.Audio.WebRtc
 
 			for (int k = 0; k < bins; k++)
 			{
-				float snr = m_noise[k] > 0 ? Math.Max(m_smooth[k] / m_noise[k] - 1f, 0f) : 1e6f;
+				float snr = m_noise[k] > 0 ? Math.Max(m_smooth[k] / (C_NOISE_BIAS * m_noise[k]) - 1f, 0f) : 1e6f;
 				float gain = Math.Max(snr / (1f + snr), C_GAIN_FLOOR);
 				spectrum[k].X *= gain;
 				spectrum[k].Y *= gain;
