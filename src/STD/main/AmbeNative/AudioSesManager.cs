@@ -117,7 +117,7 @@ namespace GALVETIX.Audio.AudioSes
 
 				if (File.Exists(assemblyPath))
 				{
-					m_assembly = Assembly.LoadFile(assemblyPath);
+					m_assembly = Assembly.LoadFile(Path.GetFullPath(assemblyPath));
 
 					m_typeMode = findType(m_assembly, "Wma9Clr.Wma9Mode");
 					m_typeDecoderConf = findType(m_assembly, "Wma9Clr.Wma9DecoderConf");
