@@ -12,6 +12,10 @@ namespace GALVETIX.Audio
 		private int m_fromRate;
 		private int m_toRate;
 		private int m_channels;
+		private long m_inFrames;
+		private long m_outFrames;
+		// the other direction, kept when one instance converts there and back (DSPINI filters)
+		private AudioConverter m_back;
 
 		/// <summary>
 		/// Resamples interleaved PCM 16 bit data of the channels.
@@ -22,8 +26,13 @@ namespace GALVETIX.Audio
 			{
 				return data;
 			}
+			if (m_resampler != null && m_fromRate == toRate && m_toRate == fromRate && m_channels == channels)
+			{
+				return (m_back = m_back ?? new AudioConverter()).Resample(fromRate, toRate, channels, data);
+			}
 			if (m_resampler == null || m_fromRate != fromRate || m_toRate != toRate || m_channels != channels)
 			{
+				m_inFrames = m_outFrames = 0;
 				m_resampler = new WdlResampler();
 				m_resampler.SetMode(true, 2, false);
 				m_resampler.SetFilterParms();
@@ -47,13 +56,17 @@ namespace GALVETIX.Audio
 			float[] outBuffer = new float[maxFrames * channels];
 			int outFrames = m_resampler.ResampleOut(outBuffer, 0, frames, maxFrames, channels);
 
-			byte[] ret = new byte[outFrames * channels * 2];
+			// the resampler's delay: lead with silence so the output keeps the input's length at the new rate
+			m_inFrames += frames;
+			int lead = (int)Math.Max(0, m_inFrames * toRate / fromRate - m_outFrames - outFrames);
+			m_outFrames += outFrames + lead;
+			byte[] ret = new byte[(lead + outFrames) * channels * 2];
 			for (int i = 0; i < outFrames * channels; i++)
 			{
 				int s = (int)Math.Round(outBuffer[i] * 32768f);
 				s = Math.Max(short.MinValue, Math.Min(short.MaxValue, s));
-				ret[i * 2] = (byte)(s & 0xFF);
-				ret[i * 2 + 1] = (byte)((s >> 8) & 0xFF);
+				ret[(lead * channels + i) * 2] = (byte)(s & 0xFF);
+				ret[(lead * channels + i) * 2 + 1] = (byte)((s >> 8) & 0xFF);
 			}
 			return ret;
 		}
@@ -61,6 +74,7 @@ namespace GALVETIX.Audio
 		public void Dispose()
 		{
 			m_resampler = null;
+			m_back = null;
 		}
 	}
 }
