@@ -11,7 +11,8 @@ bin="${DVSI_DONGLE_BIN:-$here/bin}"
 make -s -C "$here" OUT="$bin" >&2
 socat pty,raw,echo=0,link="$port" EXEC:"$bin/dvsi-dongle" &
 pid=$!
-trap 'kill $pid 2>/dev/null || true' EXIT INT TERM
+trap 'kill $pid 2>/dev/null || true' EXIT
+trap 'kill $pid 2>/dev/null || true' INT TERM
 for _ in $(seq 100); do
 	[ -e "$port" ] && break
 	kill -0 $pid 2>/dev/null || { echo "socat failed" >&2; exit 1; }
@@ -19,4 +20,5 @@ for _ in $(seq 100); do
 done
 [ -e "$port" ] || { echo "no $port" >&2; exit 1; }
 echo "$port"
-wait $pid
+wait $pid || true	# until socat ends or a signal stops it
+wait $pid 2>/dev/null || true
