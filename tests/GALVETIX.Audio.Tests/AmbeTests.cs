@@ -174,7 +174,7 @@ namespace GALVETIX.Audio.Tests
 		[Fact]
 		public void AmbeServerCodecOnDongleElseSoftwareElseSilence()
 		{
-			const string port = "/dev/ttyUSB-dvsi-test";
+			var port = "/dev/ttyUSB-dvsi-" + Process.GetCurrentProcess().Id;
 			var speech = Speech();
 			try
 			{
