@@ -28,7 +28,7 @@ namespace NAudio.CoreAudioApi
 
 			using (MD5 md5 = MD5.Create())
 			{
-				Id = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes((flow == DataFlow.Capture ? "capture/" : "render/") + name)));
+				Id = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes((flow == DataFlow.Capture ? "capture/" : "render/") + System.IO.Path.GetFileName(path))));
 			}
 			EndpointId = (flow == DataFlow.Capture ? "{0.0.1.00000000}.{" : "{0.0.0.00000000}.{") + Id.ToString() + "}";
 		}

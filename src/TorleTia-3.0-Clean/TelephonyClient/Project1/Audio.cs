@@ -647,7 +647,7 @@ namespace GALVETIX.Audio
                 NAudio.CoreAudioApi.MMDevice mmDevice = findMMDevice(device);
                 if (mmDevice != null)
                 {
-                    short volume = (short)((mmDevice.AudioEndpointVolume.MasterVolumeLevelScalar * 200d) - 100d);
+                    short volume = (short)Math.Round((mmDevice.AudioEndpointVolume.MasterVolumeLevelScalar * 200d) - 100d);
                     mmDevice.Dispose();
                     return volume;
                 }
