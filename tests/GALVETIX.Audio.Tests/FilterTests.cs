@@ -182,7 +182,7 @@ namespace GALVETIX.Audio.Tests
 		}
 
 		[Fact]
-		public void MixerRunsChannelThroughVoiceDetectionAndNoiseReduction()
+		public void MixerRunsChannelThroughVoiceDetectionGainControlAndNoiseReduction()
 		{
 			var codec = AudioCodecInfo.PCM16k;
 			// channel 1 speaks over steady noise, channel 2 sends silence, channel 3 listens
@@ -190,7 +190,7 @@ namespace GALVETIX.Audio.Tests
 			var speech = Noisy((byte[])voiced.Clone(), 1000, 5);
 			var got = new List<AudioDataEventArgs>();
 			int offset = 0;
-			using (var mixer = new AudioMixerPlayer(codec) { UseVoiceDetection = true, NoiceReduction = 2 })
+			using (var mixer = new AudioMixerPlayer(codec) { UseVoiceDetection = true, NoiceReduction = 2, GainControl = 24 })
 			{
 				mixer.OpenChannel(1, null);
 				mixer.OpenChannel(2, null);
