@@ -28,12 +28,8 @@ namespace GALVETIX.Audio.Tests
 		{
 			var codec = AudioCodecInfo.GetCodec(id);
 			var pcm = TestAudio.Tone(1000, 8000, 60);
-			var encoder = codec.GetEncoder();
-			var decoder = codec.GetDecoder();
-			var coded = encoder.Encode(pcm);
-			var decoded = decoder.Decode(coded);
-			encoder.Release();
-			decoder.Release();
+			byte[] coded;
+			var decoded = TestAudio.RoundTrip(codec, pcm, out coded);
 
 			Assert.Equal(480, coded.Length);
 			Assert.Equal(pcm.Length, decoded.Length);

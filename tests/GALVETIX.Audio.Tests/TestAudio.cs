@@ -64,6 +64,18 @@ namespace GALVETIX.Audio.Tests
 			return crossings / 2.0 * sampleRate / s.Length;
 		}
 
+		/// <summary>Codes the data with the codec's pooled encoder and decodes it with its pooled decoder.</summary>
+		public static byte[] RoundTrip(AudioCodecInfo codec, byte[] pcm, out byte[] coded)
+		{
+			var encoder = codec.GetEncoder();
+			var decoder = codec.GetDecoder();
+			coded = encoder.Encode(pcm);
+			var decoded = decoder.Decode(coded);
+			encoder.Release();
+			decoder.Release();
+			return decoded;
+		}
+
 		public static byte[] Slice(byte[] data, int offset, int count)
 		{
 			var ret = new byte[count];

@@ -13,12 +13,8 @@ namespace GALVETIX.Audio.Tests
 		{
 			var codec = AudioCodecInfo.GetCodec(id);
 			var pcm = TestAudio.Tone(500, 8000, 60);
-			var encoder = codec.GetEncoder();
-			var decoder = codec.GetDecoder();
-			var coded = encoder.Encode(pcm);
-			var decoded = decoder.Decode(coded);
-			encoder.Release();
-			decoder.Release();
+			byte[] coded;
+			var decoded = TestAudio.RoundTrip(codec, pcm, out coded);
 
 			Assert.Equal(codedBytes, coded.Length);
 			Assert.Equal(960, decoded.Length);
