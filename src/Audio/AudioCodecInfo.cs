@@ -309,7 +309,7 @@ namespace GALVETIX.Audio {
 				case C_OPUS_CODEC_FB:
 					return (uint)(48 * frameTimeMs);
 				default:
-					return (uint)(frameTimeMs * (SampleRate / 1000));
+					return (uint)((long)frameTimeMs * SampleRate / 1000);
 				};
 		}
 

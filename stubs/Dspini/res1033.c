@@ -1,8 +1,10 @@
 /* Stand-in for the DSPINI native library res1033 (DMR AMBE vocoder): 160 samples (20 ms, 8 kHz) <-> 49 bits.
  * Written from its callers (AudioEncoderDspini/AudioDecoderDspini; the AudioSes and DVSI dongle stand-ins share it).
  * Frames: digital silence is the DMR silence frame (decodes to faint comfort noise); a frame holding one or two
- * steady tones is a tone frame (bit 49 set: 12-bit frequencies in Hz, 8-bit levels in 0.5 dB, a check byte),
- * decoded to the same tones; other frames (bit 49 clear) carry 48 bits of Debian's libcodec2 (mode 2400).
+ * steady tones (two not at a whole ratio, as a voice's harmonics are) is a tone frame (bit 49 set: 12-bit
+ * frequencies in Hz, 8-bit levels in 0.5 dB, a check byte), decoded to the same tones; other frames (bit 49
+ * clear) carry 48 bits of Debian's libcodec2 (mode 2400), which codes each frame against the ones before: only
+ * these frames go through it, on both sides.
  * Before codec2 the encoder suppresses noise and raises the level as Encoder_Init's ncse and agc ask
  * (libspeexdsp's preprocessor). The caller's state buffers keep pointers to the codec2 and preprocessor
  * states: Init again frees the old ones; nothing else does. */
@@ -20,7 +22,8 @@
 #define SILENCE_RMS 8
 #define TONE_MIN 150.0
 #define TONE_MAX 3800.0
-#define TONE_RESIDUAL 0.01	/* a tone frame leaves under 1% (-20 dB) of the frame's energy */
+#define TONE_RESIDUAL 0.001	/* a tone frame leaves under 0.1% (-30 dB) of the frame's energy */
+#define HARMONIC 0.02	/* two tones this near a whole ratio are a voice's harmonics */
 #define RAMP 16
 
 static const unsigned char silence_frame[7] = { 0xF8, 0x01, 0xA9, 0x9F, 0x8C, 0xE0, 0x80 };
@@ -104,29 +107,33 @@ static double energy(const double *x)
 /* One or two steady tones making up the frame: their count, frequencies and amplitudes. */
 static int find_tones(const short *pcm, double *freq, double *amp)
 {
-	double x[FRAME], r1[FRAME], r2[FRAME], e;
-	int n, k;
+	double x[FRAME], r[FRAME], y[FRAME], t[2][FRAME], e, ratio;
+	int n, k, j;
 	for (n = 0; n < FRAME; n++)
 		x[n] = pcm[n];
 	e = energy(x);
 	freq[0] = strongest(x);
-	amp[0] = remove_tone(x, freq[0], r1);
-	if (energy(r1) < TONE_RESIDUAL * e)
+	amp[0] = remove_tone(x, freq[0], r);
+	if (energy(r) < TONE_RESIDUAL * e)
 		return 1;
-	freq[1] = strongest(r1);
-	for (k = 0; k < 3; k++) {	/* refine each against the other */
-		remove_tone(x, freq[1], r1);
-		freq[0] = climb(r1, freq[0], 5);
-		remove_tone(x, freq[0], r1);
-		freq[1] = climb(r1, freq[1], 5);
+	freq[1] = strongest(r);
+	for (n = 0; n < FRAME; n++) {
+		t[0][n] = x[n] - r[n];
+		t[1][n] = 0;
 	}
-	if (fabs(freq[0] - freq[1]) < 40)
+	for (k = 0; k < 4; k++)	/* refine each against x less the other's fit: r is x less both */
+		for (j = 1; j >= 0; j--) {
+			for (n = 0; n < FRAME; n++)
+				y[n] = r[n] + t[j][n];
+			freq[j] = climb(y, freq[j], 5);
+			amp[j] = remove_tone(y, freq[j], r);
+			for (n = 0; n < FRAME; n++)
+				t[j][n] = y[n] - r[n];
+		}
+	ratio = fmax(freq[0], freq[1]) / fmin(freq[0], freq[1]);
+	if (fabs(freq[0] - freq[1]) < 40 || fabs(ratio - floor(ratio + 0.5)) < HARMONIC)
 		return 0;
-	remove_tone(x, freq[1], r1);
-	amp[0] = remove_tone(r1, freq[0], r2);
-	remove_tone(x, freq[0], r1);
-	amp[1] = remove_tone(r1, freq[1], r2);
-	return energy(r2) < TONE_RESIDUAL * e ? 2 : 0;
+	return energy(r) < TONE_RESIDUAL * e ? 2 : 0;
 }
 
 static unsigned level_code(double amp)
@@ -206,7 +213,6 @@ short DSPINI_DMR_Voc_Enc(void *state, const short *speech, unsigned char *bits)
 		tones = find_tones(pcm, freq, amp);
 	if (st->pp)
 		speex_preprocess_run(st->pp, pcm);
-	codec2_encode(st->c2, c2, pcm);	/* also on other frames: keeps codec2's history whole */
 	if (e < (int64_t)SILENCE_RMS * SILENCE_RMS * FRAME) {
 		for (i = 0; i < BITS; i++)
 			bits[i] = (unsigned char)silence_bit(i);
@@ -220,6 +226,7 @@ short DSPINI_DMR_Voc_Enc(void *state, const short *speech, unsigned char *bits)
 		put_bits(bits, 40, 8, tone_check(bits));
 		bits[48] = 1;
 	} else {
+		codec2_encode(st->c2, c2, pcm);	/* only here: the decoder's codec2 sees the same frames */
 		for (i = 0; i < BITS - 1; i++)
 			bits[i] = (c2[i / 8] >> (7 - i % 8)) & 1;
 		bits[48] = 0;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using GALVETIX.Audio.Dspini;
 using GALVETIX.Audio.DvsiDongle;
 using GALVETIX.Audio.Filters;
@@ -53,6 +54,37 @@ namespace GALVETIX.Audio.Tests
 				}
 			}
 			return null;
+		}
+
+		/// <summary>
+		/// The decoded speech follows the input: their 20 ms RMS envelopes correlate at 0.85 or more (the decoded
+		/// one late by up to three frames, the coder's delay), and its level is within 3 dB of the input's.
+		/// </summary>
+		private static void AssertFollowsSpeech(byte[] pcm, byte[] decoded)
+		{
+			Assert.Equal(pcm.Length, decoded.Length);
+			int frames = pcm.Length / 320;
+			double best = -1;
+			for (int lag = 0; lag < 4; lag++)
+			{
+				var a = new double[frames - lag];
+				var b = new double[frames - lag];
+				for (int i = 0; i < a.Length; i++)
+				{
+					a[i] = TestAudio.Rms(TestAudio.Slice(pcm, i * 320, 320));
+					b[i] = TestAudio.Rms(TestAudio.Slice(decoded, (i + lag) * 320, 320));
+				}
+				double ma = a.Average(), mb = b.Average(), ab = 0, aa = 0, bb = 0;
+				for (int i = 0; i < a.Length; i++)
+				{
+					ab += (a[i] - ma) * (b[i] - mb);
+					aa += (a[i] - ma) * (a[i] - ma);
+					bb += (b[i] - mb) * (b[i] - mb);
+				}
+				best = Math.Max(best, ab / Math.Sqrt(aa * bb));
+			}
+			Assert.True(best >= 0.85, "envelope correlation " + best);
+			Assert.InRange(20 * Math.Log10(TestAudio.Rms(decoded) / TestAudio.Rms(pcm)), -3, 3);
 		}
 
 		private static Type InternalType(string name)
@@ -126,7 +158,7 @@ namespace GALVETIX.Audio.Tests
 		}
 
 		[Fact]
-		public void AmbeDspiniCodesToneAndPauses()
+		public void AmbeDspiniCodesToneAndPausesAndSpeech()
 		{
 			var encoder = AudioCodecInfo.Ambe.GetEncoder();
 			var decoder = AudioCodecInfo.Ambe.GetDecoder();
@@ -137,6 +169,12 @@ namespace GALVETIX.Audio.Tests
 				Assert.Equal(60 * 7, coded.Length);
 				Assert.Equal(AudioEncoderDvsiDongle.SilenceFrame, TestAudio.Slice(coded, 15 * 7, 7));
 				Assert.Null(ToneAndPausesFailure("DSPINI", decoder.Decode(coded), 0));
+
+				// then speech (espeak-ng through the synthesizer stand-in), in whole frames
+				var speech = AudioSynthesizer.GenerateSpeech("Unit seven, respond to the north gate, over.");
+				speech.ChangeCodec(AudioCodecInfo.PCM8k);
+				var pcm = TestAudio.Slice(speech.Data, 0, speech.Data.Length / 320 * 320);
+				AssertFollowsSpeech(pcm, decoder.Decode(encoder.Encode(pcm)));
 				Assert.Null(encoder.Encode(new byte[300]));
 			}
 			finally

@@ -13,6 +13,8 @@ namespace GALVETIX.Audio.Tests
 			Assert.Equal(960, pcma.GetPcmFrameSize(60));
 			Assert.Equal(TimeSpan.FromMilliseconds(60), pcma.GetFrameTime(480));
 			Assert.Equal(480u, pcma.GetTimestamp(60));
+			Assert.Equal(882u, AudioCodecInfo.PCM44k.GetTimestamp(20));
+			Assert.Equal(44100u * 3600, AudioCodecInfo.PCM44k.GetTimestamp(TimeSpan.FromHours(1)));
 
 			var opus = AudioCodecInfo.OpusWb;
 			Assert.Equal(0, opus.GetFrameSize(60));
