@@ -63,17 +63,18 @@ namespace GALVETIX.Audio.Tests
 		private static void AssertFollowsSpeech(byte[] pcm, byte[] decoded)
 		{
 			Assert.Equal(pcm.Length, decoded.Length);
-			int frames = pcm.Length / 320;
+			var input = new double[pcm.Length / 320];
+			var output = new double[input.Length];
+			for (int i = 0; i < input.Length; i++)
+			{
+				input[i] = TestAudio.Rms(TestAudio.Slice(pcm, i * 320, 320));
+				output[i] = TestAudio.Rms(TestAudio.Slice(decoded, i * 320, 320));
+			}
 			double best = -1;
 			for (int lag = 0; lag < 4; lag++)
 			{
-				var a = new double[frames - lag];
-				var b = new double[frames - lag];
-				for (int i = 0; i < a.Length; i++)
-				{
-					a[i] = TestAudio.Rms(TestAudio.Slice(pcm, i * 320, 320));
-					b[i] = TestAudio.Rms(TestAudio.Slice(decoded, (i + lag) * 320, 320));
-				}
+				var a = input.Take(input.Length - lag).ToArray();
+				var b = output.Skip(lag).ToArray();
 				double ma = a.Average(), mb = b.Average(), ab = 0, aa = 0, bb = 0;
 				for (int i = 0; i < a.Length; i++)
 				{
