@@ -662,10 +662,12 @@ namespace GALVETIX.Audio
                     m_playerData.Clear();
 
                     if (m_player != null)
+                    {
                         m_player.Open();
 
-                    m_openError = false;
-                    m_createAttempt = 0;
+                        m_openError = false;
+                        m_createAttempt = 0;
+                    }
                 }
                 catch(Exception exc)
                 {

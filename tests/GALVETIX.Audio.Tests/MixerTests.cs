@@ -110,10 +110,52 @@ namespace GALVETIX.Audio.Tests
 						break;
 					}
 				}
+
+				// after a pause of more than six frames the first frame written is mixed, not dropped
+				long resume = sw.ElapsedMilliseconds + AudioConfig.FrameSizeMs * 10;
+				Until(() => sw.ElapsedMilliseconds >= resume);
+				mixer.WriteChannel(1, AudioCodecInfo.PCM8k, TestAudio.Tone(C_TONES[2], 8000, AudioConfig.FrameSizeMs));
 			}
 			Assert.True(all.Got(1, 2) && one.Got(2) && two.Got(1));
+			Assert.True(all.Got(3));
 			Assert.True(one.NeverHeard(1));
 			Assert.True(two.NeverHeard(2));
+		}
+
+		[Fact]
+		public void ProcessorNumbersEachFrameOnceWhenChannelsWriteFromTwoThreads()
+		{
+			var all = new Listener();
+			var seqNumbers = new List<ushort>();
+			using (var mixer = new AudioMixerProcessor(AudioCodecInfo.GetCodec(AudioCodecInfo.C_PCMU_CODEC)))
+			{
+				mixer.Data += all.Handler;
+				mixer.Data += (s, e) => { lock (seqNumbers) seqNumbers.Add(e.SeqNumber); };
+				mixer.OpenChannel(1, null);
+				mixer.OpenChannel(2, null);
+				mixer.Start();
+
+				// each source on its own thread, both writing a frame as each frame begins
+				var sw = Stopwatch.StartNew();
+				var together = new Barrier(2);
+				var writers = new uint[] { 1, 2 }.Select(ssrc => new Thread(() =>
+				{
+					var tone = TestAudio.Tone(C_TONES[ssrc - 1], 8000, AudioConfig.FrameSizeMs);
+					for (int frame = 0; frame < 30; frame++)
+					{
+						Until(() => sw.ElapsedMilliseconds >= frame * AudioConfig.FrameSizeMs);
+						together.SignalAndWait();
+						mixer.WriteChannel(ssrc, AudioCodecInfo.PCM8k, tone);
+					}
+				})).ToList();
+				writers.ForEach(w => w.Start());
+				writers.ForEach(w => w.Join());
+			}
+			Assert.True(all.Got(1, 2));
+			for (int i = 1; i < seqNumbers.Count; i++)
+			{
+				Assert.Equal(seqNumbers[i - 1] + 1, seqNumbers[i]);
+			}
 		}
 
 		[Fact]
@@ -135,6 +177,28 @@ namespace GALVETIX.Audio.Tests
 			}
 			Assert.True(one.NeverHeard(1));
 			Assert.True(two.NeverHeard(2));
+		}
+
+		[Fact]
+		public void PlayerKeepsMixingWhileChannelsCloseOnAnotherThread()
+		{
+			var all = new Listener();
+			using (var mixer = new AudioMixerPlayer(AudioCodecInfo.GetCodec(AudioCodecInfo.C_PCMU_CODEC)))
+			{
+				mixer.Data += all.Handler;
+				mixer.OpenChannel(1, null);
+				mixer.Start();
+
+				// a listener channel comes and goes on this thread while the mixer's task mixes
+				var sw = Stopwatch.StartNew();
+				while (sw.ElapsedMilliseconds < 2000)
+				{
+					mixer.OpenChannel(2, (s, e) => { });
+					mixer.CloseChannel(2);
+				}
+				mixer.WriteChannel(1, AudioCodecInfo.PCM8k, TestAudio.Tone(C_TONES[0], 8000, 2000));
+				Assert.True(Until(() => all.Got(1)));
+			}
 		}
 
 		[Fact]

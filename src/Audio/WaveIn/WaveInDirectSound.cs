@@ -61,7 +61,7 @@ namespace GALVETIX.Audio.WaveIn
       m_sampleSize = m_format.AverageBytesPerSecond * AudioConfig.FrameSizeMs / 1000;
       if (AudioConfig.FrameSizeMs < C_MIN_BLOCK_MS)
       {
-        m_blockSize = m_format.AverageBytesPerSecond * C_MIN_BLOCK_MS / 1000;
+        m_blockSize = m_sampleSize * ((C_MIN_BLOCK_MS + AudioConfig.FrameSizeMs - 1) / AudioConfig.FrameSizeMs);
       }
       else
       {

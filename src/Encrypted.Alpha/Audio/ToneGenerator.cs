@@ -685,7 +685,7 @@ namespace GALVETIX.Audio
                 new KeyValuePair<char, Tuple<char, char>>('6', new Tuple<char, char>('6','6')),
                 new KeyValuePair<char, Tuple<char, char>>('7', new Tuple<char, char>('6','1')),
                 new KeyValuePair<char, Tuple<char, char>>('8', new Tuple<char, char>('4','6')),
-                new KeyValuePair<char, Tuple<char, char>>('9', new Tuple<char, char>('6','1')),
+                new KeyValuePair<char, Tuple<char, char>>('9', new Tuple<char, char>('6','4')),
                 new KeyValuePair<char, Tuple<char, char>>('0', new Tuple<char, char>('x','x'))
             }),
             new KeyValuePair<char, KeyValuePair<char, Tuple<char, char>>[]>('L', new KeyValuePair<char, Tuple<char, char>>[]
@@ -696,7 +696,7 @@ namespace GALVETIX.Audio
                 new KeyValuePair<char, Tuple<char, char>>('4', new Tuple<char, char>('1','6')),
                 new KeyValuePair<char, Tuple<char, char>>('5', new Tuple<char, char>('5','5')),
                 new KeyValuePair<char, Tuple<char, char>>('6', new Tuple<char, char>('6','6')),
-                new KeyValuePair<char, Tuple<char, char>>('7', new Tuple<char, char>('6','5')),
+                new KeyValuePair<char, Tuple<char, char>>('7', new Tuple<char, char>('6','1')),
                 new KeyValuePair<char, Tuple<char, char>>('8', new Tuple<char, char>('5','6')),
                 new KeyValuePair<char, Tuple<char, char>>('9', new Tuple<char, char>('6','5')),
                 new KeyValuePair<char, Tuple<char, char>>('0', new Tuple<char, char>('x','x'))
@@ -788,7 +788,7 @@ namespace GALVETIX.Audio
                 new KeyValuePair<char, Tuple<char, char>>('5', new Tuple<char, char>('5','5')),
                 new KeyValuePair<char, Tuple<char, char>>('6', new Tuple<char, char>('3','5')),
                 new KeyValuePair<char, Tuple<char, char>>('7', new Tuple<char, char>('4','5')),
-                new KeyValuePair<char, Tuple<char, char>>('8', new Tuple<char, char>('6','4')),
+                new KeyValuePair<char, Tuple<char, char>>('8', new Tuple<char, char>('5','4')),
                 new KeyValuePair<char, Tuple<char, char>>('9', new Tuple<char, char>('5','3')),
                 new KeyValuePair<char, Tuple<char, char>>('0', new Tuple<char, char>('4','2'))
             }),

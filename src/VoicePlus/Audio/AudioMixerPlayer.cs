@@ -653,7 +653,7 @@ namespace GALVETIX.Audio
 
             public byte[] ConvertOutput(byte[] data)
             {
-                return m_recoderOut.Recode(m_player.m_codecPcm, data);
+                return m_recoderOut?.Recode(m_player.m_codecPcm, data);
             }
 
             public void Dispose()

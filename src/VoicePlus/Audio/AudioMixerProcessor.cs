@@ -25,6 +25,7 @@ namespace GALVETIX.Audio
         private Dictionary<uint, ChannelInfo> m_channels = new Dictionary<uint, ChannelInfo>();
         private Stopwatch m_timer = new Stopwatch();
         private TimeSpan m_lastDuration = TimeSpan.Zero;
+        private object m_syncRoot = new object();
 
         /// <summary>
         /// Constructor.
@@ -226,7 +227,10 @@ namespace GALVETIX.Audio
                 }
             }
 
-            processData(duration);
+            lock (m_syncRoot)
+            {
+                processData(duration);
+            }
         }
 
         /// <summary>

@@ -199,8 +199,8 @@ namespace GALVETIX.Audio.Utils
 					m_lastOffset = 0;
 					m_length = 0;
 
-					m_durationCurr = TimeSpan.Zero;
-					m_durationFirst = TimeSpan.Zero;
+					m_durationCurr = duration;
+					m_durationFirst = duration;
 				}
 				else if ((int)(duration - m_durationCurr).TotalMilliseconds > AudioConfig.FrameSizeMs * 2)
 				{
