@@ -25,8 +25,8 @@ namespace GALVETIX.Audio {
 		public const byte C_PCM_CODEC_44100				= 124;				// pcm 44.1k
 		public const byte C_PCM_CODEC_48000				= 125;				// pcm 48k
 
-		private const byte C_DEFAULT_CODEC_SIP_ID		= 0;
-		private const byte C_DEFAULT_STORE_ID			= 8;
+		private const byte C_DEFAULT_CODEC_SIP_ID		= C_PCMU_CODEC;
+		private const byte C_DEFAULT_STORE_ID			= C_PCMA_CODEC;
 
 		private byte m_id;
 		private string m_name;
