@@ -184,7 +184,7 @@ namespace GALVETIX.Audio.Opus
                     break;
             }
 
-            return (int)frame_duration_mc/10;
+            return frame_duration_mc/10;
         }
 
     }
