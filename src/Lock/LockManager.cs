@@ -46,7 +46,7 @@ namespace GALVETIX.Lock
         {
             return (LockInternal(obj, timeout, description, 1));
         }
-        private static LockItem LockInternal(object obj, TimeSpan timeout, string description, int attemtNo)
+        private static LockItem LockInternal(object obj, TimeSpan timeout, string description, int attemptNo)
         {
             if (obj == null) throw new InvalidOperationException("NULL Locking object");
             if (!Monitor.TryEnter(obj, timeout))
@@ -58,11 +58,11 @@ namespace GALVETIX.Lock
                 }
                 if (li != null)
                 {
-                    if (attemtNo < 5)
+                    if (attemptNo < 5)
                     {
                         AudioLogger.WriteLog(new Exception("Deadlock detected on object " + description + Environment.NewLine + "Abort locking thread" + Environment.NewLine + li.GetCallDump()));
                         li.KillLockingThread();
-                        return (LockInternal(obj, timeout, description, ++attemtNo));
+                        return (LockInternal(obj, timeout, description, ++attemptNo));
                     }
                     else
                         throw (new Exception("Deadlock detected on object " + description + Environment.NewLine + li.GetCallDump()));
