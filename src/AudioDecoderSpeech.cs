@@ -45,17 +45,17 @@ namespace GALVETIX.Audio
 
                         while(inLen < data.Length && outLen < outData.Length)
                         {
-                            byte[] tmp = new byte[Math.Min(this.m_decoder.MaximumInputDataLength == 0 ? Int32.MaxValue : this.m_decoder.MaximumInputDataLength,
+                            byte[] inChunk = new byte[Math.Min(this.m_decoder.MaximumInputDataLength == 0 ? Int32.MaxValue : this.m_decoder.MaximumInputDataLength,
                                                            data.Length - inLen)];
-                            Buffer.BlockCopy(data, inLen, tmp, 0, tmp.Length);
-                            byte[] tmpOut = this.m_decoder.Decode(tmp, 0, tmp.Length);
+                            Buffer.BlockCopy(data, inLen, inChunk, 0, inChunk.Length);
+                            byte[] outChunk = this.m_decoder.Decode(inChunk, 0, inChunk.Length);
 
-                            if(tmpOut == null || tmpOut.Length == 0)
+                            if(outChunk == null || outChunk.Length == 0)
                                 return null;
 
-                            Buffer.BlockCopy(tmpOut, 0, outData, outLen, tmpOut.Length);
-                            inLen += tmp.Length;
-                            outLen += tmpOut.Length;
+                            Buffer.BlockCopy(outChunk, 0, outData, outLen, outChunk.Length);
+                            inLen += inChunk.Length;
+                            outLen += outChunk.Length;
                         }
                     }
 

@@ -41,13 +41,13 @@ namespace GALVETIX.Audio
                         while(inLen < data.Length && outLen < outData.Length)
                         {
 
-                            byte[] tmp = new byte[Math.Min(this.m_encoder.MaximumInputDataLength == 0 ? Int32.MaxValue : this.m_encoder.MaximumInputDataLength,
+                            byte[] inChunk = new byte[Math.Min(this.m_encoder.MaximumInputDataLength == 0 ? Int32.MaxValue : this.m_encoder.MaximumInputDataLength,
                                                            data.Length - inLen)];
-                            Buffer.BlockCopy(data, inLen, tmp, 0, tmp.Length);
-                            byte[] tmpOut = this.m_encoder.EncodeToBuffer(tmp);
-                            Buffer.BlockCopy(tmpOut, 0, outData, outLen, tmpOut.Length);
-                            inLen += tmp.Length;
-                            outLen += tmpOut.Length;
+                            Buffer.BlockCopy(data, inLen, inChunk, 0, inChunk.Length);
+                            byte[] outChunk = this.m_encoder.EncodeToBuffer(inChunk);
+                            Buffer.BlockCopy(outChunk, 0, outData, outLen, outChunk.Length);
+                            inLen += inChunk.Length;
+                            outLen += outChunk.Length;
                         }
                     }
 
