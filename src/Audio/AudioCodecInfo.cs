@@ -617,8 +617,7 @@ namespace GALVETIX.Audio {
 		internal void ReleaseDecoder(AudioDecoder decoder) {
 			try {
 				using (LockManager.Lock(m_decoders, new TimeSpan(0, 0, 1), "AudioCodecInfo.Decoders")) {
-					var idx = m_decoders.IndexOf(decoder);
-					if (idx >= 0) {
+					if (m_decoders.IndexOf(decoder) >= 0) {
 						return;
 					}
 					m_decoders.Add(decoder);
@@ -689,8 +688,7 @@ namespace GALVETIX.Audio {
 		internal void ReleaseEncoder(AudioEncoder encoder) {
 			try {
 				using (LockManager.Lock(m_encoders, new TimeSpan(0, 0, 1), "AudioCodecInfo.Encoders")) {
-					var idx = m_encoders.IndexOf(encoder);
-					if (idx >= 0) {
+					if (m_encoders.IndexOf(encoder) >= 0) {
 						return;
 					}
 					m_encoders.Add(encoder);
