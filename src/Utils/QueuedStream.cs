@@ -80,26 +80,26 @@ namespace GALVETIX.Audio.Utils
 		/// <returns>Data.</returns>
 		public byte[] Read(int len)
 		{
-			byte[] b = new byte[len];
+			byte[] result = new byte[len];
 			lock (m_syncRoot)
 			{
-				int c = 0;
-				while (c < len)
+				int copied = 0;
+				while (copied < len)
 				{
 					if (m_lastData != null)
 					{
-						int a = Math.Min(len - c, m_lastData.Length - m_lastOffset);
-						Buffer.BlockCopy(m_lastData, m_lastOffset, b, c, a);
-						m_lastOffset += a;
+						int count = Math.Min(len - copied, m_lastData.Length - m_lastOffset);
+						Buffer.BlockCopy(m_lastData, m_lastOffset, result, copied, count);
+						m_lastOffset += count;
 						if (m_lastOffset >= m_lastData.Length)
 						{
 							m_lastData = null;
 							m_lastOffset = 0;
 						}
-						c += a;
-						m_length -= a;
+						copied += count;
+						m_length -= count;
 					}
-					if (c < len)
+					if (copied < len)
 					{
 						if (m_queue.Count <= 0)
 						{
@@ -110,7 +110,7 @@ namespace GALVETIX.Audio.Utils
 					}
 				}
 			}
-			return b;
+			return result;
 		}
 	}
 
@@ -262,24 +262,24 @@ namespace GALVETIX.Audio.Utils
 
 		private byte[] readEx(int len)
 		{
-			byte[] b = new byte[len];
-			int c = 0;
-			while (c < len)
+			byte[] result = new byte[len];
+			int copied = 0;
+			while (copied < len)
 			{
 				if (m_lastData != null)
 				{
-					int a = Math.Min(len - c, m_lastData.Length - m_lastOffset);
-					Buffer.BlockCopy(m_lastData, m_lastOffset, b, c, a);
-					m_lastOffset += a;
+					int count = Math.Min(len - copied, m_lastData.Length - m_lastOffset);
+					Buffer.BlockCopy(m_lastData, m_lastOffset, result, copied, count);
+					m_lastOffset += count;
 					if (m_lastOffset >= m_lastData.Length)
 					{
 						m_lastData = null;
 						m_lastOffset = 0;
 					}
-					c += a;
-					m_length -= a;
+					copied += count;
+					m_length -= count;
 				}
-				if (c < len)
+				if (copied < len)
 				{
 					if (m_queue.Count <= 0)
 					{
@@ -289,7 +289,7 @@ namespace GALVETIX.Audio.Utils
 					m_lastOffset = 0;
 				}
 			}
-			return b;
+			return result;
 		}
 	}
 }
