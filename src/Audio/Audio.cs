@@ -231,10 +231,10 @@ namespace GALVETIX.Audio
                     }
                     else if (this.m_deviceName == string.Empty)
                     {
-                        string nDef = AudioDeviceInfo.DefaultRecorder == null ? string.Empty : AudioDeviceInfo.DefaultRecorder.Name;
-                        if (this.m_defaultRecorderName != nDef)
+                        string defaultName = AudioDeviceInfo.DefaultRecorder == null ? string.Empty : AudioDeviceInfo.DefaultRecorder.Name;
+                        if (this.m_defaultRecorderName != defaultName)
                         {
-                            AudioLogger.WriteLog(AudioLogSeverity.Information, "Recorder defaut changed: " + this.m_defaultRecorderName + " -> " + nDef);
+                            AudioLogger.WriteLog(AudioLogSeverity.Information, "Recorder defaut changed: " + this.m_defaultRecorderName + " -> " + defaultName);
                             uninitializeRecorder();
                             initializeRecorder();
                         }
@@ -354,14 +354,14 @@ namespace GALVETIX.Audio
             {
                 try
                 {
-                    bool self_open = this.m_openRequest;
-                    if ((self_open && (!this.m_open || this.m_openError)) || (!this.m_openRequest && this.m_open))
+                    bool open = this.m_openRequest;
+                    if ((open && (!this.m_open || this.m_openError)) || (!this.m_openRequest && this.m_open))
                     {
                         if ((DateTimeEx.Now - reopenLastTime) > reopenInterval)
                         {
                             try
                             {
-                                if (self_open && !this.m_reopenRequest)
+                                if (open && !this.m_reopenRequest)
                                     this.openEx();
                                 else
                                     this.closeEx();
@@ -607,9 +607,9 @@ namespace GALVETIX.Audio
                 }
                 //
                 frameSize = 4 * 80;
-                int write = (int)(memory.Length % frameSize);
-                if (write > 0)
-                    memory.Write(new byte[frameSize - write], 0, frameSize - write);
+                int remainder = (int)(memory.Length % frameSize);
+                if (remainder > 0)
+                    memory.Write(new byte[frameSize - remainder], 0, frameSize - remainder);
 
                 if (pauseAfterMs > 0)
                 {
@@ -623,8 +623,8 @@ namespace GALVETIX.Audio
         }
         public static IEnumerable<string> GetAllVoices()
         {
-            using (System.Speech.Synthesis.SpeechSynthesizer syntz = new System.Speech.Synthesis.SpeechSynthesizer())
-                foreach (System.Speech.Synthesis.InstalledVoice voice in from v in syntz.GetInstalledVoices() where v.Enabled orderby v.VoiceInfo.Name select v)
+            using (System.Speech.Synthesis.SpeechSynthesizer synth = new System.Speech.Synthesis.SpeechSynthesizer())
+                foreach (System.Speech.Synthesis.InstalledVoice voice in from v in synth.GetInstalledVoices() where v.Enabled orderby v.VoiceInfo.Name select v)
                     yield return voice.VoiceInfo.Name;
         }
     }
