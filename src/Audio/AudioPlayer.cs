@@ -343,11 +343,11 @@ namespace GALVETIX.Audio
                 {
                     if (!String.IsNullOrWhiteSpace(player.m_deviceName) && player.m_open)
                     {
-                        bool restart = players.Exists(p => p.Name.Equals(player.m_deviceName));
+                        bool found = players.Exists(p => p.Name.Equals(player.m_deviceName));
                         
-                        if (player.m_openError & restart)
+                        if (player.m_openError & found)
                             player.m_reopenRequest = true;
-                        else if (!player.m_openError && !restart)
+                        else if (!player.m_openError && !found)
                             player.m_reopenRequest = true;
                     }
                 }
