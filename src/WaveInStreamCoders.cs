@@ -81,8 +81,7 @@ namespace GALVETIX.Audio.WaveIn
             this.BitsPerSample = 16;
             this.Channels = 1;
             this.SampleRate = AudioConfig.RecordSampleRate;
-            Int32 transferBufferSize = this.SampleRate * 2 * AudioConfig.FrameSizeMs / 1000;
-            this.TransferBufferSize = transferBufferSize;
+            this.TransferBufferSize = this.SampleRate * 2 * AudioConfig.FrameSizeMs / 1000;
 
             if(!this.Init())
                 throw new Exception("Cannot initialize Recorder: " + (deviceName == String.Empty ? "(Default)" : deviceName));

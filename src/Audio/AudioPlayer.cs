@@ -649,8 +649,7 @@ namespace GALVETIX.Audio
                         }
                         else
                         {
-                            var fp = AudioDeviceInfo.FindPlayer(m_deviceName);
-                            if (fp == null)
+                            if (AudioDeviceInfo.FindPlayer(m_deviceName) == null)
                             {
                                 AudioLogger.WriteLog(AudioLogSeverity.Warning, "Player not found: " + m_deviceName);
                                 m_openError = true;
