@@ -675,7 +675,7 @@ namespace GALVETIX.Audio
                 NAudio.CoreAudioApi.MMDevice mmDevice = findMMDevice(device);
                 if (mmDevice != null)
                 {
-                    mmDevice.AudioEndpointVolume.MasterVolumeLevelScalar = (float)(volume + 100) / 200f;
+                    mmDevice.AudioEndpointVolume.MasterVolumeLevelScalar = (volume + 100) / 200f;
                     mmDevice.Dispose();
                 }
             }
@@ -686,7 +686,7 @@ namespace GALVETIX.Audio
                 {
                     NAudio.Mixer.UnsignedMixerControl mc = findMixerControl(mixer) as NAudio.Mixer.UnsignedMixerControl;
                     if (mc != null)
-                        mc.Percent = (float)(volume + 100) / 200f;
+                        mc.Percent = (volume + 100) / 200f;
                 }
             }
         }
