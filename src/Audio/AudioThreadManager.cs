@@ -51,7 +51,7 @@ namespace GALVETIX.Audio
                 {
                     traceThreadStop();
                 }
-            }, 0x40000) { Name = name, IsBackground = true });
+            }, AudioConfig.C_THREAD_STACK_SIZE) { Name = name, IsBackground = true });
         }
 
         public static Thread StartThread(string name, Action method)
