@@ -265,7 +265,7 @@ namespace GALVETIX.Audio
                         Byte[] d;
 
                         if (m_channelCount > 1)
-                            d = excractChannel(i, data);
+                            d = extractChannel(i, data);
                         else
                             d = data;
 
@@ -342,7 +342,7 @@ namespace GALVETIX.Audio
             return chdata.ToArray();
         }
 
-        private Byte[] excractChannel(int channelIndex, Byte[] data)
+        private Byte[] extractChannel(int channelIndex, Byte[] data)
         {
             int bytesPerChannel = m_bytesPerSample / m_channelCount;
             Byte[] chdata = new Byte[data.Length / m_channelCount];
