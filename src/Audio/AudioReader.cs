@@ -79,7 +79,7 @@ namespace GALVETIX.Audio
                 }
 
                 long remaining = Math.Max(stream.Length - stream.Position, 0L);
-                m_dataSize = (int)Math.Min(Math.Min((long)(uint)subchunkSize, remaining), (long)Int32.MaxValue);
+                m_dataSize = (int)Math.Min(Math.Min((uint)subchunkSize, remaining), Int32.MaxValue);
                 m_dataOffset = (int)stream.Position;
 
                 switch(m_format)
@@ -236,8 +236,8 @@ namespace GALVETIX.Audio
         private Byte[] readData(int skipSeconds, int readSeconds)
         {
             long bytesPerSecond = (long)m_sampleRate * m_bytesPerSample;
-            int skip = (int)Math.Min(Math.Max((long)skipSeconds * bytesPerSecond, 0L), (long)m_dataSize);
-            int length = (int)Math.Max(Math.Min((long)readSeconds * bytesPerSecond, (long)(m_dataSize - skip)), 0L);
+            int skip = (int)Math.Min(Math.Max(skipSeconds * bytesPerSecond, 0L), m_dataSize);
+            int length = (int)Math.Max(Math.Min(readSeconds * bytesPerSecond, m_dataSize - skip), 0L);
 
             Byte[] data = new Byte[length];
             m_innerStream.Seek(m_dataOffset + skip, SeekOrigin.Begin);
