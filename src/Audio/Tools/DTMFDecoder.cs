@@ -388,46 +388,46 @@ namespace GALVETIX.Audio
 						m_tests[k] = calculateGoertzel(m_samples, C_FREQUENCES[k], m_sampleRate);
 					}
 
-					int i1 = -1;
+					int row = -1;
 
 					for(int k = 0; k < C_FCOUNT / 2; ++k)
 					{
 						if(m_tests[k] > 5e11)
 						{
-							if(i1 < 0)
+							if(row < 0)
 							{
-								i1 = k;
+								row = k;
 							}
 							else
 							{
-								i1 = -1;
+								row = -1;
 								break;
 							}
 						}
 					}
 
-					int i2 = -1;
+					int col = -1;
 					for(int k = C_FCOUNT / 2; k < C_FCOUNT; ++k)
 					{
 						if(m_tests[k] > 5e11)
 						{
-							if(i2 < 0)
+							if(col < 0)
 							{
-								i2 = k;
+								col = k;
 							}
 							else
 							{
-								i2 = -1;
+								col = -1;
 								break;
 							}
 						}
 					}
 
-					if(i1 >= 0 && i2 >= 0)
+					if(row >= 0 && col >= 0)
 					{
 						char c = ' ';
 
-						switch(i1 * 4 + i2)
+						switch(row * 4 + col)
 						{
 							/*
 							 row = 0: 1 2 3 A, col = 0: 1209, 1: 1336, 2: 1477, 3: 1633
