@@ -157,46 +157,46 @@ namespace GALVETIX.Audio
 
         public static bool QuickCall1Parse(string capCode, out string format, out List<Tone> tones)
         {
-            string f = string.Empty;
-            List<Tone> ff = new List<Tone>();
+            string parsedFormat = string.Empty;
+            List<Tone> parsedTones = new List<Tone>();
 
             bool incorrectSyntax = true;
             foreach(string cc in capCode.Split('/'))
             {
                 incorrectSyntax = true;
 
-                var temp = QuickCall1GetFrequences(cc);
-                if (temp == null || temp.Length != 2)
+                var codeTones = QuickCall1GetFrequences(cc);
+                if (codeTones == null || codeTones.Length != 2)
                     break;
                 
-                ff.Add(temp[0]);
-                ff.Add(temp[1]);
+                parsedTones.Add(codeTones[0]);
+                parsedTones.Add(codeTones[1]);
 
-                if(ff.Count > 4)
+                if(parsedTones.Count > 4)
                     break;
 
-                if (ff.Count == 4 && ff[0] == ff[2] && ff[1] == ff[3])
+                if (parsedTones.Count == 4 && parsedTones[0] == parsedTones[2] && parsedTones[1] == parsedTones[3])
                 {
-                    f = "Long A";
+                    parsedFormat = "Long A";
                 }
-                else if (f == string.Empty)
-                    f = "A";
+                else if (parsedFormat == string.Empty)
+                    parsedFormat = "A";
                 else
-                    f += "/B";    
+                    parsedFormat += "/B";    
 
                 incorrectSyntax = false;
             }
 
             if (incorrectSyntax == false)
             {
-                if (ff.Count == 4 && ff[0] == ff[2] && ff[1] == ff[3])
+                if (parsedTones.Count == 4 && parsedTones[0] == parsedTones[2] && parsedTones[1] == parsedTones[3])
                 {
-                    ff.RemoveAt(3);
-                    ff.RemoveAt(2);
+                    parsedTones.RemoveAt(3);
+                    parsedTones.RemoveAt(2);
                 }
 
-                format = f;
-                tones = ff;
+                format = parsedFormat;
+                tones = parsedTones;
             }
             else
             {
@@ -274,31 +274,31 @@ namespace GALVETIX.Audio
 
         public static bool QuickCall2Parse(string capCode, out string format, out List<Tone> tones)
         {
-            string f = string.Empty;
-            List<Tone> ff = new List<Tone>();
+            string parsedFormat = string.Empty;
+            List<Tone> parsedTones = new List<Tone>();
 
             bool incorrectSyntax = true;
             foreach (string cc in capCode.Split('/'))
             {
                 incorrectSyntax = true;
 
-                if (f != string.Empty)
+                if (parsedFormat != string.Empty)
                     break;
 
-                var temp = QuickCall2GetFrequences(cc);
-                if (temp == null)
+                var codeTones = QuickCall2GetFrequences(cc);
+                if (codeTones == null)
                     break;
 
-                if(temp.Length == 1)
+                if(codeTones.Length == 1)
                 {
-                    f = "Long A";
-                    ff.Add(temp[0]);
+                    parsedFormat = "Long A";
+                    parsedTones.Add(codeTones[0]);
                 }
-                else if (temp.Length == 2)
+                else if (codeTones.Length == 2)
                 {
-                    f = "A-B";
-                    ff.Add(temp[0]);
-                    ff.Add(temp[1]);
+                    parsedFormat = "A-B";
+                    parsedTones.Add(codeTones[0]);
+                    parsedTones.Add(codeTones[1]);
                 }
                 else
                     break;
@@ -308,8 +308,8 @@ namespace GALVETIX.Audio
 
             if (incorrectSyntax == false)
             {
-                format = f;
-                tones = ff;
+                format = parsedFormat;
+                tones = parsedTones;
             }
             else
             {
