@@ -19,7 +19,7 @@ namespace GALVETIX.Audio
     public class AudioMixerPlayer : IDisposable
     {       
         private int m_channelQueueMaxLength;        
-        private Task m_recorderTask = null;
+        private Task m_mixerTask = null;
         private bool m_open = false;
         private bool m_disposed = false;
         private AudioCodecInfo m_codec = null;
@@ -56,18 +56,18 @@ namespace GALVETIX.Audio
                 m_disposed = true;
 
                 //Stop the mixer task
-                if (m_recorderTask != null)
+                if (m_mixerTask != null)
                 {
                     try 
                     {
                         //try to wait some time
-                        try { m_recorderTask.Wait(20); }
+                        try { m_mixerTask.Wait(20); }
                         catch { }
                     }
                     finally
                     {
                         //set the task null
-                        m_recorderTask = null;
+                        m_mixerTask = null;
                     }
                 }
                 lock (m_channels)
@@ -288,9 +288,9 @@ namespace GALVETIX.Audio
             m_open = true;
 
             //Start the mixer task
-            if(m_recorderTask == null)
+            if(m_mixerTask == null)
             {
-                m_recorderTask = ThreadManager.StartTask("Audio Mixer", processData);
+                m_mixerTask = ThreadManager.StartTask("Audio Mixer", processData);
             }
         }
 
@@ -411,7 +411,7 @@ namespace GALVETIX.Audio
                     ThreadManager.Sleep(10);
                 }
             }
-            m_recorderTask = null;
+            m_mixerTask = null;
         }
 
         private byte[] mixData(int frameSize, List<ChannelData> channels, ChannelData excludeChannel, out List<uint> activeSsrc, out List<uint> voiceSsrc)
