@@ -199,10 +199,10 @@ namespace GALVETIX.Audio.WaveIn
                 AudioLogger.WriteLog(AudioLogSeverity.Information, "Recorder '" + (string.IsNullOrWhiteSpace(recorderName) ? "Default" : recorderName) + "': Format " + m_format.ToString());
 
                 // продолжительность стандартного блока данных для буфера
-                long reftimesPerMillisec = REFTIMES_PER_MILLISEC * Math.Max(AudioConfig.FrameSizeMs, C_MIN_BLOCK_MS);
+                long bufferDuration = REFTIMES_PER_MILLISEC * Math.Max(AudioConfig.FrameSizeMs, C_MIN_BLOCK_MS);
 
                 m_audioClient.Initialize(AudioClientShareMode.Shared, AudioClientStreamFlags.EventCallback,
-                    reftimesPerMillisec, 0, m_format, Guid.Empty);
+                    bufferDuration, 0, m_format, Guid.Empty);
 
                 // устанавливаем для рекордера дескриптор объекта статуса
                 m_audioClient.SetEventHandle(m_recordDoneEvent);
@@ -451,10 +451,10 @@ namespace GALVETIX.Audio.WaveIn
 
 
                             // получаем размер следующего пакета данных для записи
-                            int nBytesRead = captureClient.GetNextPacketSize();
+                            int packetSize = captureClient.GetNextPacketSize();
 
                             // если есть данные для записи - пишем
-                            while (nBytesRead > 0)
+                            while (packetSize > 0)
                             {
                                 // определяем указатель на блок записываемых данных, получаем размер блока
                                 AudioClientBufferFlags buffFlag;
@@ -462,16 +462,16 @@ namespace GALVETIX.Audio.WaveIn
                                 IntPtr buff = captureClient.GetBuffer(out nFramesRead, out buffFlag);
 
                                 // размер считанных данных в байтах (сэмплах)
-                                int samplesRead = frameSize * nFramesRead;
+                                int bytesRead = frameSize * nFramesRead;
 
                                 // указатель на данные в блоке записи
                                 int bufferPointer = 0;
 
                                 // пока не скопированы все полученные данные
-                                while (bufferPointer < samplesRead)
+                                while (bufferPointer < bytesRead)
                                 {
                                     // определяем размер записываемых данных
-                                    int blockSizeToCopy = Math.Min(recordedData.Length - recordedPointer, samplesRead - bufferPointer);
+                                    int blockSizeToCopy = Math.Min(recordedData.Length - recordedPointer, bytesRead - bufferPointer);
 
                                     // если данные не помечены, как пустые, копируем данные в общий блок
                                     if ((buffFlag & AudioClientBufferFlags.Silent) != AudioClientBufferFlags.Silent)
@@ -506,7 +506,7 @@ namespace GALVETIX.Audio.WaveIn
                                 captureClient.ReleaseBuffer(nFramesRead);
 
                                 // готовим следующий блок для чтения
-                                nBytesRead = captureClient.GetNextPacketSize();
+                                packetSize = captureClient.GetNextPacketSize();
                             }
                             
                         }
