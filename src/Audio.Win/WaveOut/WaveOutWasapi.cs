@@ -542,13 +542,13 @@ namespace GALVETIX.Audio.WaveOut
                             var buffer = renderClient.GetBuffer(nFramesToPlay);
 
                             // тип буфера - по умолчанию - не определен
-                            var testBufFlag = AudioClientBufferFlags.None;
+                            var bufferFlags = AudioClientBufferFlags.None;
 
                             // заполняем буфер для воспроизведения
                             if (blockPcmData == null)
                             {
                                 // тип буфера - пустой
-                                testBufFlag = AudioClientBufferFlags.Silent;
+                                bufferFlags = AudioClientBufferFlags.Silent;
 
                                 // так как данных нет, будет проигрываться пустой массив
                                 System.Runtime.InteropServices.Marshal.Copy(playData, 0, buffer, playData.Length);
@@ -560,7 +560,7 @@ namespace GALVETIX.Audio.WaveOut
                             }
 
                             // проигрываем содержимое буфера
-                            renderClient.ReleaseBuffer(nFramesToPlay, testBufFlag);
+                            renderClient.ReleaseBuffer(nFramesToPlay, bufferFlags);
 
                             // указатель на заполняемую часть блока для проигрывания
                             int playPointer = 0;
