@@ -485,18 +485,18 @@ namespace GALVETIX.Audio.WaveOut
         {
             try
             {
-                bool sendFunc = false;
+                bool playing = false;
 
                 while (m_playerDone == false)
                 {
                     // ждем Event
-                    if (sendFunc)
+                    if (playing)
                     {
                         bool eventOk = m_playerDoneEvent.WaitOne(m_blockSizeMs * 2);
 
                         if (m_playerOpen == false)
                         {
-                            sendFunc = false;
+                            playing = false;
                             lock (m_playerData)
                             {
                                 m_playerData.Clear();
@@ -516,7 +516,7 @@ namespace GALVETIX.Audio.WaveOut
                     {
                         if (m_playerOpen)
                         {
-                            sendFunc = true;
+                            playing = true;
                             lock (m_playerData)
                             {
                                 m_playerData.Clear();
