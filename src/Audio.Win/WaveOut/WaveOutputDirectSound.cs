@@ -257,8 +257,8 @@ namespace GALVETIX.Audio.WaveOut
         {
             try
             {
-                int wp = m_playCurPosition + m_blockSize;
-                if (wp == m_playBufferSize) wp = 0;
+                int pos = m_playCurPosition + m_blockSize;
+                if (pos == m_playBufferSize) pos = 0;
                 byte[] data;
                 lock (m_playerData)
                 {
@@ -271,8 +271,8 @@ namespace GALVETIX.Audio.WaveOut
                         data = new byte[m_blockSize];
                     }
                 }
-                m_buffer.Write(wp, data, LockFlag.None);
-                m_playCurPosition = wp;
+                m_buffer.Write(pos, data, LockFlag.None);
+                m_playCurPosition = pos;
                 m_dataPlayed = true;
             }
             catch { }
@@ -284,12 +284,12 @@ namespace GALVETIX.Audio.WaveOut
         {
             try
             {
-                int pp = m_buffer.PlayPosition;
-                int rp = pp / m_blockSize * m_blockSize;
-                if (m_playCurPosition != rp)
+                int curPos = m_buffer.PlayPosition;
+                int minPos = curPos / m_blockSize * m_blockSize;
+                if (m_playCurPosition != minPos)
                 {
-                    m_playCurPosition = rp;
-                    if (m_playCurPosition + (m_blockSize - m_eventOffsetSize) >= pp)
+                    m_playCurPosition = minPos;
+                    if (m_playCurPosition + (m_blockSize - m_eventOffsetSize) >= curPos)
                     {
                         shiftPlayBuffer();
                     }
@@ -316,7 +316,7 @@ namespace GALVETIX.Audio.WaveOut
                 {
                     if (playing)
                     {
-                        bool ev = m_playerDoneEvent.WaitOne(m_blockSizeMs * C_BLOCK_COUNT);
+                        bool eventOk = m_playerDoneEvent.WaitOne(m_blockSizeMs * C_BLOCK_COUNT);
                         if (!m_playerOpen)
                         {
                             playing = false;
@@ -326,7 +326,7 @@ namespace GALVETIX.Audio.WaveOut
                         }
                         else
                         {
-                            if (!ev)
+                            if (!eventOk)
                             {
                                 syncPlayBuffer();
                             }
