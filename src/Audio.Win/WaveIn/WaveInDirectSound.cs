@@ -92,14 +92,14 @@ namespace GALVETIX.Audio.WaveIn
       m_buffer = new CaptureBuffer(desc, m_recorder);
 
       m_notify = new Notify(m_buffer);
-      BufferPositionNotify[] bpn = new BufferPositionNotify[m_blockCount];
-      for (int i = 0; i < bpn.Length; i++)
+      BufferPositionNotify[] positionNotify = new BufferPositionNotify[m_blockCount];
+      for (int i = 0; i < positionNotify.Length; i++)
       {
-        bpn[i] = new BufferPositionNotify();
-        bpn[i].Offset = m_blockSize * (i + 1) - 1;
-        bpn[i].EventNotifyHandle = m_recordDoneEvent.SafeWaitHandle.DangerousGetHandle();
+        positionNotify[i] = new BufferPositionNotify();
+        positionNotify[i].Offset = m_blockSize * (i + 1) - 1;
+        positionNotify[i].EventNotifyHandle = m_recordDoneEvent.SafeWaitHandle.DangerousGetHandle();
       }
-      m_notify.SetNotificationPositions(bpn);
+      m_notify.SetNotificationPositions(positionNotify);
 
       m_recorderDone = false;
       m_recordDoneEvent.Reset();
@@ -269,7 +269,7 @@ namespace GALVETIX.Audio.WaveIn
       try
       {
         MemoryStream stream = new MemoryStream(m_blockSize);
-        int blockIdx = 0;
+        int readOffset = 0;
         while (!m_recorderDone)
         {
           if (open)
@@ -282,11 +282,11 @@ namespace GALVETIX.Audio.WaveIn
               }
 
               stream.Position = 0;
-              m_buffer.Read(blockIdx, stream, m_blockSize, 0);
-              blockIdx += m_blockSize;
-              if (blockIdx >= (m_blockSize * m_blockCount))
+              m_buffer.Read(readOffset, stream, m_blockSize, 0);
+              readOffset += m_blockSize;
+              if (readOffset >= (m_blockSize * m_blockCount))
               {
-                blockIdx = 0;
+                readOffset = 0;
               }
 
               stream.Position = 0;
