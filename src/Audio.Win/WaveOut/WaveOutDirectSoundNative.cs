@@ -594,9 +594,9 @@ namespace GALVETIX.Audio.WaveOut
                 if (positionWrite >= m_playBufferSize)
                     positionWrite = 0;
 
-                UInt32 position_play, position_write;
-                m_buffer.GetCurrentPosition(out position_play, out position_write);
-                if (position_write >= positionWrite && position_write < positionWrite + m_blockSize)
+                UInt32 playCursor, writeCursor;
+                m_buffer.GetCurrentPosition(out playCursor, out writeCursor);
+                if (writeCursor >= positionWrite && writeCursor < positionWrite + m_blockSize)
                 {
                     positionWrite += m_blockSize;
                     if (positionWrite >= m_playBufferSize)
