@@ -492,7 +492,7 @@ namespace GALVETIX.Audio.WaveOut
                     // ждем Event
                     if (playing)
                     {
-                        bool eventOk = m_playerDoneEvent.WaitOne(m_blockSizeMs * 2);
+                        bool eventOk = m_playerDoneEvent.WaitOne(m_blockSizeMs * C_BLOCK_COUNT);
 
                         if (m_playerOpen == false)
                         {

@@ -690,7 +690,7 @@ namespace GALVETIX.Audio.WaveOut
                     }
                     else
                     {
-                        bool eventOk = m_playerDoneEvent.WaitOne(m_blockSizeMs * 2);
+                        bool eventOk = m_playerDoneEvent.WaitOne(m_blockSizeMs * C_BLOCK_COUNT);
 
                         if (m_playerOpen == false)
                         {
