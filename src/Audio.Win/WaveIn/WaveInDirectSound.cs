@@ -103,7 +103,7 @@ namespace GALVETIX.Audio.WaveIn
 
       m_recorderDone = false;
       m_recordDoneEvent.Reset();
-      m_workThread = AudioThreadManager.StartThread("Recorder DirectX " + (string.IsNullOrEmpty(m_recorderName) ? "(Default)" : m_recorderName), (Action)recorderProcess);
+      m_workThread = AudioThreadManager.StartThread("Recorder DirectX " + (string.IsNullOrEmpty(m_recorderName) ? "(Default)" : m_recorderName), recorderProcess);
     }
 
     private void disposeInternal()

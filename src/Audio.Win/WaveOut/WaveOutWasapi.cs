@@ -348,7 +348,7 @@ namespace GALVETIX.Audio.WaveOut
 				{
 					if (m_format.BitsPerSample == 32)
 					{
-						Buffer.BlockCopy(BitConverter.GetBytes((float)BitConverter.ToInt16(data, i * 2) / 32767f), 0, dataOut, i * 4, 4);
+						Buffer.BlockCopy(BitConverter.GetBytes(BitConverter.ToInt16(data, i * 2) / 32767f), 0, dataOut, i * 4, 4);
 					}
 				}
 
