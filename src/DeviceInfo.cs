@@ -284,13 +284,13 @@ namespace GALVETIX.Audio
                 m_players = new List<AudioDeviceInfo>(players);
                 m_defaultPlayer = defaultPlayer;
 
-                StringBuilder resutl = new StringBuilder();
-                resutl.AppendLine("Players:");
+                StringBuilder result = new StringBuilder();
+                result.AppendLine("Players:");
                 foreach (AudioDeviceInfo player in players) {
-                    resutl.AppendLine(player.Name);
+                    result.AppendLine(player.Name);
                 }
-                resutl.Append("Default player: " + defaultPlayer?.Name);
-                AudioLogger.WriteLog(AudioLogSeverity.Information, resutl.ToString());
+                result.Append("Default player: " + defaultPlayer?.Name);
+                AudioLogger.WriteLog(AudioLogSeverity.Information, result.ToString());
             }
         }
 
@@ -478,13 +478,13 @@ namespace GALVETIX.Audio
                 m_recorders = new List<AudioDeviceInfo>(recorders);
                 m_defaultRecorder = defaultRecorder;
 
-                StringBuilder resutl = new StringBuilder();
-                resutl.AppendLine("Recorders:");
+                StringBuilder result = new StringBuilder();
+                result.AppendLine("Recorders:");
                 foreach (AudioDeviceInfo recorder in recorders) {
-                    resutl.AppendLine(recorder.Name);
+                    result.AppendLine(recorder.Name);
                 }
-                resutl.Append("Default recorder: " + defaultRecorder?.Name);
-                AudioLogger.WriteLog(AudioLogSeverity.Information, resutl.ToString());
+                result.Append("Default recorder: " + defaultRecorder?.Name);
+                AudioLogger.WriteLog(AudioLogSeverity.Information, result.ToString());
             }
         }
 
