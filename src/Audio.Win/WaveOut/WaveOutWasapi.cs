@@ -348,7 +348,7 @@ namespace GALVETIX.Audio.WaveOut
 				{
 					if (m_format.BitsPerSample == 32)
 					{
-						Buffer.BlockCopy(BitConverter.GetBytes((float)BitConverter.ToInt16(data, i * 2) / 32767f), 0, dataOut, i * 4, 4);
+						Buffer.BlockCopy(BitConverter.GetBytes(BitConverter.ToInt16(data, i * 2) / 32767f), 0, dataOut, i * 4, 4);
 					}
 				}
 
@@ -542,13 +542,13 @@ namespace GALVETIX.Audio.WaveOut
                             var buffer = renderClient.GetBuffer(nFramesToPlay);
 
                             // тип буфера - по умолчанию - не определен
-                            var testBufFlag = AudioClientBufferFlags.None;
+                            var bufferFlags = AudioClientBufferFlags.None;
 
                             // заполняем буфер для воспроизведения
                             if (blockPcmData == null)
                             {
                                 // тип буфера - пустой
-                                testBufFlag = AudioClientBufferFlags.Silent;
+                                bufferFlags = AudioClientBufferFlags.Silent;
 
                                 // так как данных нет, будет проигрываться пустой массив
                                 System.Runtime.InteropServices.Marshal.Copy(playData, 0, buffer, playData.Length);
@@ -560,7 +560,7 @@ namespace GALVETIX.Audio.WaveOut
                             }
 
                             // проигрываем содержимое буфера
-                            renderClient.ReleaseBuffer(nFramesToPlay, testBufFlag);
+                            renderClient.ReleaseBuffer(nFramesToPlay, bufferFlags);
 
                             // указатель на заполняемую часть блока для проигрывания
                             int playPointer = 0;
