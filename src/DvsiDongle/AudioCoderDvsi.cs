@@ -88,7 +88,7 @@ namespace GALVETIX.Audio.DvsiDongle
       byte chk = 0;
       for (int i = 1; i < request.Length - 1; i++)
       {
-        chk = (byte)(chk ^ (int)request[i]);
+        chk = (byte)(chk ^ request[i]);
       }
       request[request.Length - 1] = chk;
 
@@ -198,7 +198,7 @@ namespace GALVETIX.Audio.DvsiDongle
       }
       else
       {
-        data[offset + (index / 8)] = (byte)((byte)(data[offset + (index / 8)] & ~(byte)(1 << 7 - (index % 8))));
+        data[offset + (index / 8)] = (byte)(data[offset + (index / 8)] & ~(byte)(1 << 7 - (index % 8)));
       }
     }
 
