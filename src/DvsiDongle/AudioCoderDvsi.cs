@@ -111,8 +111,7 @@ namespace GALVETIX.Audio.DvsiDongle
         return false;
       }
 
-      int read = 0;
-      read = m_serialPort.Read(response, 0, 4);
+      m_serialPort.Read(response, 0, 4);
       int length = (response[1] << 8) + response[2];
       if (length == 0)
       {
@@ -140,7 +139,7 @@ namespace GALVETIX.Audio.DvsiDongle
             "Receive: " + arrayToString(buff));
           return false;
         }
-        read = m_serialPort.Read(response, 4, length);
+        m_serialPort.Read(response, 4, length);
       }
       return true;
     }
