@@ -88,7 +88,7 @@ namespace GALVETIX.Audio.DvsiDongle
       byte chk = 0;
       for (int i = 1; i < request.Length - 1; i++)
       {
-        chk = (byte)(chk ^ (int)request[i]);
+        chk = (byte)(chk ^ request[i]);
       }
       request[request.Length - 1] = chk;
 
@@ -111,8 +111,7 @@ namespace GALVETIX.Audio.DvsiDongle
         return false;
       }
 
-      int read = 0;
-      read = m_serialPort.Read(response, 0, 4);
+      m_serialPort.Read(response, 0, 4);
       int length = (response[1] << 8) + response[2];
       if (length == 0)
       {
@@ -140,7 +139,7 @@ namespace GALVETIX.Audio.DvsiDongle
             "Receive: " + arrayToString(buff));
           return false;
         }
-        read = m_serialPort.Read(response, 4, length);
+        m_serialPort.Read(response, 4, length);
       }
       return true;
     }
@@ -198,7 +197,7 @@ namespace GALVETIX.Audio.DvsiDongle
       }
       else
       {
-        data[offset + (index / 8)] = (byte)((byte)(data[offset + (index / 8)] & ~(byte)(1 << 7 - (index % 8))));
+        data[offset + (index / 8)] = (byte)(data[offset + (index / 8)] & ~(byte)(1 << 7 - (index % 8)));
       }
     }
 
