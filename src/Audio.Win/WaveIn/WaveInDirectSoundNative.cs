@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using GALVETIX.Audio.DirectSound;
 using GALVETIX.Audio.Filters;
 using GALVETIX.Audio.Utils;
-using NS.Lock;
+using GALVETIX.Lock;
 using static GALVETIX.Audio.DirectSound.Native;
 
 namespace GALVETIX.Audio.WaveIn
