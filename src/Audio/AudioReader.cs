@@ -85,6 +85,8 @@ namespace GALVETIX.Audio
                 switch(m_format)
                 {
                     case 1:
+                        if (m_bitsPerSample != 16)
+                            throw new Exception("Unsupported file format");
                         m_codec = AudioCodecInfo.GetBestPcmCodec(m_sampleRate);
                         break;
 

@@ -143,6 +143,27 @@ namespace GALVETIX.Audio.Tests
 		}
 
 		[Fact]
+		public void PcmFileOfAnotherBitDepthIsRefused()
+		{
+			var path = WriteWav(1, 1, 8000, new byte[8000]);
+			var bytes = File.ReadAllBytes(path);
+			bytes[32] = 1; // block align
+			bytes[34] = 8; // bits per sample
+			File.WriteAllBytes(path, bytes);
+			try
+			{
+				using (var stream = File.OpenRead(path))
+				{
+					Assert.Equal("Unsupported file format", Assert.Throws<Exception>(() => new AudioReader(stream)).Message);
+				}
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
+
+		[Fact]
 		public void FileThatIsNotRiffWaveIsRefused()
 		{
 			foreach (var head in new[] { "RIFF\0\0\0\0AVI LIST", "ID3\u0004 some mp3 data" })
