@@ -251,9 +251,11 @@ namespace GALVETIX.Audio
                     if (this.m_filter != null)
                         this.m_filter.Reset();
                     if (this.m_recorder != null)
+                    {
                         this.m_recorder.Open();
-                    this.m_openError = false;
-                    this.m_createAttempt = 0;
+                        this.m_openError = false;
+                        this.m_createAttempt = 0;
+                    }
                 }
                 catch (Exception err)
                 {
