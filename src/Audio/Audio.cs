@@ -709,6 +709,7 @@ namespace GALVETIX.Audio
                         id = device.DeviceGuid;
                         if (id.Equals(mmDevice.ID))
                             return mmDevice;
+                        mmDevice.Dispose();
                     }
             }
             return null;
