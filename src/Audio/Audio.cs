@@ -525,7 +525,9 @@ namespace GALVETIX.Audio
                 return;
             if (reset)
             {
-                this.raiseDtmf(this.m_dtmfDetector.DecodeAndReset());
+                string dtmf;
+                lock (this.m_dtmfDetector) { dtmf = this.m_dtmfDetector.DecodeAndReset(); }
+                this.raiseDtmf(dtmf);
                 lock (this.m_dtmfQueue) { this.m_dtmfQueue.Clear(); }
             }
             else
@@ -539,7 +541,12 @@ namespace GALVETIX.Audio
                     }
                     if (pcm == null)
                         break;
-                    try { this.raiseDtmf(this.m_dtmfDetector.DecodeAndCache(pcm)); }
+                    try
+                    {
+                        string dtmf;
+                        lock (this.m_dtmfDetector) { dtmf = this.m_dtmfDetector.DecodeAndCache(pcm); }
+                        this.raiseDtmf(dtmf);
+                    }
                     catch (Exception err)
                     {
                         AudioLogger.WriteLog(err, "Recorder 'Ambe' DTMF write error");
