@@ -83,7 +83,7 @@ namespace GALVETIX.Audio
                 this.m_open = false;
                 if (this.m_recorderTask != null)
                 {
-                    try { this.m_recorderTask.Wait(20); }
+                    try { this.m_recorderTask.Wait(); }
                     catch { }
                     finally { this.m_recorderTask = null; }
                 }

@@ -84,7 +84,7 @@ namespace GALVETIX.Audio
                 m_open = false;
                 if (m_playerTask != null)
                 {
-                    m_playerTask.Wait(20);
+                    m_playerTask.Wait();
                     m_playerTask = null;
                 }
 
