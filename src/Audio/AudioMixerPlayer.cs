@@ -60,8 +60,8 @@ namespace GALVETIX.Audio
                 {
                     try 
                     {
-                        //try to wait some time
-                        try { m_mixerTask.Wait(20); }
+                        //wait for the task to end
+                        try { m_mixerTask.Wait(); }
                         catch { }
                     }
                     finally
