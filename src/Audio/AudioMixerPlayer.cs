@@ -326,8 +326,8 @@ namespace GALVETIX.Audio
                 {
                     if (!m_channels.TryGetValue(ssrc, out c))
                         return;
+                    c.Write(codec, data);
                 }
-                c.Write(codec, data);
             }
             catch { }
         }
