@@ -213,9 +213,9 @@ namespace GALVETIX.Audio
             {
                 if(!m_channels.TryGetValue(ssrc, out c))
                     return;
-            }
 
-            data = c.RecoderIn.Recode(codec, data);
+                data = c.RecoderIn.Recode(codec, data);
+            }
             if (data != null)
             {
                 lock (m_channels)
