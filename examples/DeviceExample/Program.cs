@@ -58,7 +58,7 @@ namespace GALVETIX.Audio.Examples
 			{
 				pcm = reader.ReadPcmMono(out codec);
 			}
-			Console.WriteLine("Playing " + file + " (" + codec.SampleRate + " Hz, " + pcm.Length / 2 * 1000 / codec.SampleRate + " ms)");
+			Console.WriteLine("Playing " + file + " (" + codec.SampleRate + " Hz, " + pcm.Length / 2 * 1000L / codec.SampleRate + " ms)");
 
 			using (AudioPlayer player = new AudioPlayer(string.Empty))
 			{
