@@ -435,7 +435,7 @@ namespace GALVETIX.Audio.WaveOut
                     }
                 }
                 
-                m_buffer.Write(pos, data, Microsoft.DirectX.DirectSound.LockFlag.FromWriteCursor);
+                m_buffer.Write(pos, data, Microsoft.DirectX.DirectSound.LockFlag.None);
                 m_playCurPosition = pos;
                 m_dataPlayed = true;
             }
