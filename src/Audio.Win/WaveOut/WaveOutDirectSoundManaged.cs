@@ -313,6 +313,11 @@ namespace GALVETIX.Audio.WaveOut
         public void Open()
         {
             m_dataPlayed = false;
+            lock (m_playerData)
+            {
+                m_playerData.Clear();
+                m_bufferOffset = 0;
+            }
             m_playerOpen = true;
         }
 
@@ -370,21 +375,20 @@ namespace GALVETIX.Audio.WaveOut
 
             // добавляем семпл
             int inOffset = 0;
-            while (inOffset < data.Length)
+            lock (m_playerData)
             {
-                int count = Math.Min(m_dataBuffer.Length - m_bufferOffset, data.Length - inOffset);
-                Buffer.BlockCopy(data, inOffset, m_dataBuffer, m_bufferOffset, count);
-                inOffset += count;
-                m_bufferOffset += count;
-                if (m_bufferOffset >= m_dataBuffer.Length)
+                while (inOffset < data.Length)
                 {
-                    lock (m_playerData)
+                    int count = Math.Min(m_dataBuffer.Length - m_bufferOffset, data.Length - inOffset);
+                    Buffer.BlockCopy(data, inOffset, m_dataBuffer, m_bufferOffset, count);
+                    inOffset += count;
+                    m_bufferOffset += count;
+                    if (m_bufferOffset >= m_dataBuffer.Length)
                     {
                         m_playerData.Enqueue(m_dataBuffer);
+                        m_dataBuffer = new byte[m_blockSize];
+                        m_bufferOffset = 0;
                     }
-
-                    m_dataBuffer = new byte[m_blockSize];
-                    m_bufferOffset = 0;
                 }
             }
         }
@@ -500,8 +504,8 @@ namespace GALVETIX.Audio.WaveOut
                             lock (m_playerData)
                             {
                                 m_playerData.Clear();
+                                m_bufferOffset = 0;
                             }
-                            m_bufferOffset = 0;
                             stopPlayBuffer();
                         }
                         else
@@ -517,11 +521,6 @@ namespace GALVETIX.Audio.WaveOut
                         if (m_playerOpen)
                         {
                             playing = true;
-                            lock (m_playerData)
-                            {
-                                m_playerData.Clear();
-                            }
-                            m_bufferOffset = 0;
                             m_dataPlayed = false;
 
                             startPlayBuffer();

@@ -399,10 +399,10 @@ namespace GALVETIX.Audio.WaveOut
             lock (m_playerData)
             {
                 m_playerData.Clear();
+                m_dataBuffer = new byte[m_blockSize];
+                m_bufferOffset = 0;
             }
 
-            m_dataBuffer = new byte[m_blockSize];
-            m_bufferOffset = 0;
             m_playerOpen = true;
         }
 
@@ -460,23 +460,23 @@ namespace GALVETIX.Audio.WaveOut
 
             // добавляем семпл
             int inOffset = 0;
-            while (inOffset < data.Length)
+            lock (m_playerData)
             {
-                int count = Math.Min(m_dataBuffer.Length - m_bufferOffset, data.Length - inOffset);
-                Buffer.BlockCopy(data, inOffset, m_dataBuffer, m_bufferOffset, count);
-                inOffset += count;
-                m_bufferOffset += count;
-                if (m_bufferOffset >= m_dataBuffer.Length)
+                while (inOffset < data.Length)
                 {
-                    lock (m_playerData)
+                    int count = Math.Min(m_dataBuffer.Length - m_bufferOffset, data.Length - inOffset);
+                    Buffer.BlockCopy(data, inOffset, m_dataBuffer, m_bufferOffset, count);
+                    inOffset += count;
+                    m_bufferOffset += count;
+                    if (m_bufferOffset >= m_dataBuffer.Length)
                     {
                         if (m_playerData.Count >= 10)
                             m_playerData.Clear();   // переполнение
                         m_playerData.Enqueue(m_dataBuffer);
-                    }
 
-                    m_dataBuffer = new byte[m_blockSize];
-                    m_bufferOffset = 0;
+                        m_dataBuffer = new byte[m_blockSize];
+                        m_bufferOffset = 0;
+                    }
                 }
             }
         }
@@ -531,9 +531,9 @@ namespace GALVETIX.Audio.WaveOut
                 lock (m_playerData)
                 {
                     m_playerData.Clear();
+                    m_bufferOffset = 0;
                 }
 
-                m_bufferOffset = 0;
                 m_nodataCount = 0;
 
                 if (m_buffer.GetStatus() == DirectSoundBufferStatus.DSBSTATUS_BUFFERLOST)
@@ -681,8 +681,8 @@ namespace GALVETIX.Audio.WaveOut
                             lock (m_playerData)
                             {
                                 m_playerData.Clear();
+                                m_bufferOffset = 0;
                             }
-                            m_bufferOffset = 0;
                             m_dataPlayed = false;
 
                             startPlayBuffer();
@@ -698,8 +698,8 @@ namespace GALVETIX.Audio.WaveOut
                             lock (m_playerData)
                             {
                                 m_playerData.Clear();
+                                m_bufferOffset = 0;
                             }
-                            m_bufferOffset = 0;
                             stopPlayBuffer();
                         }
                         else

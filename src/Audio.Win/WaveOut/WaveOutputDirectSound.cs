@@ -188,6 +188,11 @@ namespace GALVETIX.Audio.WaveOut
         public void Open()
         {
             m_dataPlayed = false;
+            lock (m_playerData)
+            {
+                m_playerData.Clear();
+                m_bufferOffset = 0;
+            }
             m_playerOpen = true;
         }
         public void Close()
@@ -215,20 +220,20 @@ namespace GALVETIX.Audio.WaveOut
 
             int offset = 0;
             int cnt;
-            while (offset < data.Length)
+            lock (m_playerData)
             {
-                cnt = Math.Min(m_dataBuffer.Length - m_bufferOffset, data.Length - offset);
-                System.Buffer.BlockCopy(data, offset, m_dataBuffer, m_bufferOffset, cnt);
-                offset += cnt;
-                m_bufferOffset += cnt;
-                if (m_bufferOffset >= m_dataBuffer.Length)
+                while (offset < data.Length)
                 {
-                    lock (m_playerData)
+                    cnt = Math.Min(m_dataBuffer.Length - m_bufferOffset, data.Length - offset);
+                    System.Buffer.BlockCopy(data, offset, m_dataBuffer, m_bufferOffset, cnt);
+                    offset += cnt;
+                    m_bufferOffset += cnt;
+                    if (m_bufferOffset >= m_dataBuffer.Length)
                     {
                         m_playerData.Enqueue(m_dataBuffer);
+                        m_dataBuffer = new byte[m_blockSize];
+                        m_bufferOffset = 0;
                     }
-                    m_dataBuffer = new byte[m_blockSize];
-                    m_bufferOffset = 0;
                 }
             }
         }
@@ -320,8 +325,11 @@ namespace GALVETIX.Audio.WaveOut
                         if (!m_playerOpen)
                         {
                             playing = false;
-                            m_playerData.Clear();
-                            m_bufferOffset = 0;
+                            lock (m_playerData)
+                            {
+                                m_playerData.Clear();
+                                m_bufferOffset = 0;
+                            }
                             stopPlayBuffer();
                         }
                         else
@@ -341,8 +349,6 @@ namespace GALVETIX.Audio.WaveOut
                         if (m_playerOpen)
                         {
                             playing = true;
-                            m_playerData.Clear();
-                            m_bufferOffset = 0;
                             m_dataPlayed = false;
                             startPlayBuffer();
                         }
