@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using NAudio.CoreAudioApi;
 using Xunit;
 
 namespace GALVETIX.Audio.Tests
@@ -279,6 +281,34 @@ namespace GALVETIX.Audio.Tests
 			}
 			Assert.Equal(16000, filter.Rate);
 			Assert.True(loudest <= 1);
+		}
+
+		/// <summary>The WASAPI player (internal), made and initialized by reflection.</summary>
+		private static IDisposable WasapiPlayer(string device)
+		{
+			var player = (IDisposable)Activator.CreateInstance(typeof(AudioPlayer).Assembly.GetType("GALVETIX.Audio.WaveOut.WaveOutWasapi"), true);
+			player.GetType().GetMethod("Init").Invoke(player, new object[] { device });
+			return player;
+		}
+
+		private static AudioClient AudioClientOf(object device) => (AudioClient)device.GetType().GetField("m_audioClient", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+
+		[Fact]
+		public void WasapiDevicesDisposeTheirAudioClient()
+		{
+			var player = WasapiPlayer("Speaker");
+			var playerClient = AudioClientOf(player);
+			player.GetType().GetMethod("Open").Invoke(player, null);
+			Assert.True(DeviceFolder.WaitFor(() => new FileInfo(m_folder.Render("Speaker")).Length > 4096), "playing");
+			var recorder = new WaveIn.WaveInWasapi();
+			recorder.Init("Mic");
+			var recorderClient = AudioClientOf(recorder);
+			recorder.Open();
+			Assert.True(DeviceFolder.WaitFor(() => recorder.SamplesAvailable), "recording");
+			player.Dispose();
+			recorder.Dispose();
+			Assert.Throws<ObjectDisposedException>(() => playerClient.CurrentPadding);
+			Assert.Throws<ObjectDisposedException>(() => recorderClient.CurrentPadding);
 		}
 
 		[Fact]

@@ -249,6 +249,21 @@ namespace GALVETIX.Audio.WaveIn
                 // освобождаем задачу рекордера
                 m_workTask = null;
 
+                // останавливаем и освобождаем аудио клиент рекордера
+                if (m_audioClient != null)
+                {
+                    try
+                    {
+                        m_audioClient.Stop();
+                    }
+                    catch { }
+                    finally
+                    {
+                        m_audioClient.Dispose();
+                        m_audioClient = null;
+                    }
+                }
+
                 // освобождаем объект состояния перекачки данных
                 if (m_recordDoneEvent != null)
                 {

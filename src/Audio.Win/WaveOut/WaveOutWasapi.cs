@@ -139,6 +139,23 @@ namespace GALVETIX.Audio.WaveOut
 				// освобождаем задачу плеера
 				m_workTask = null;
 
+				// останавливаем и освобождаем аудио клиент плеера
+				if (m_audioClient != null)
+				{
+					try
+					{
+						m_audioClient.Stop();
+					}
+					catch
+					{
+					}
+					finally
+					{
+						m_audioClient.Dispose();
+						m_audioClient = null;
+					}
+				}
+
 				// освобождаем объект состояния перекачки данных
 				if (m_playerDoneEvent != null)
 				{
