@@ -185,6 +185,7 @@ namespace GALVETIX.Audio.WaveIn
                     {
                         try
                         {
+                            // the notify is an interface of the buffer's own COM object: released with it
                         }
                         finally
                         {
@@ -195,6 +196,8 @@ namespace GALVETIX.Audio.WaveIn
                     {
                         try
                         {
+                            m_buffer.Stop();
+                            Marshal.ReleaseComObject(m_buffer);
                         }
                         finally
                         {
@@ -205,6 +208,7 @@ namespace GALVETIX.Audio.WaveIn
                     {
                         try
                         {
+                            Marshal.ReleaseComObject(m_recorder);
                         }
                         finally
                         {

@@ -210,6 +210,7 @@ namespace GALVETIX.Audio.WaveOut
                     {
                         try
                         {
+                            // нотификатор - интерфейс того же COM объекта, что и буфер: освобождается вместе с ним
                         }
                         finally
                         {
@@ -221,6 +222,8 @@ namespace GALVETIX.Audio.WaveOut
                     {
                         try
                         {
+                            m_buffer.Stop();
+                            Marshal.ReleaseComObject(m_buffer);
                         }
                         finally
                         {
@@ -232,6 +235,7 @@ namespace GALVETIX.Audio.WaveOut
                     {
                         try
                         {
+                            Marshal.ReleaseComObject(m_player);
                         }
                         finally
                         {
