@@ -421,6 +421,10 @@ namespace GALVETIX.Audio.WaveOut
         {
             try
             {
+                // буфер потерян: восстанавливаем и запускаем заново
+                if (m_buffer.Status.BufferLost)
+                    startPlayBuffer();
+
                 int pos = m_playCurPosition + m_blockSize;
 
                 if (pos == m_playBufferSize)

@@ -262,6 +262,7 @@ namespace GALVETIX.Audio.WaveOut
         {
             try
             {
+                if (m_buffer.Status.BufferLost) startPlayBuffer(); // Lost buffer: restore and play it again
                 int pos = m_playCurPosition + m_blockSize;
                 if (pos == m_playBufferSize) pos = 0;
                 byte[] data;
