@@ -409,8 +409,10 @@ namespace GALVETIX.Audio.WaveOut
                 m_playCurPosition = 0;
                 m_buffer.Play(0, Microsoft.DirectX.DirectSound.BufferPlayFlags.Looping);
             }
-            catch
+            catch (Exception excp)
             {
+                AudioLogger.WriteLog(excp, "Player '" + m_playerName + "' start error");
+                m_playerDone = true;
             }
         }
 

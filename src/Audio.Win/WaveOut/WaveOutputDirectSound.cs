@@ -253,7 +253,11 @@ namespace GALVETIX.Audio.WaveOut
                 m_playCurPosition = 0;
                 m_buffer.Play(0, BufferPlayFlags.Looping);
             }
-            catch { }
+            catch (Exception exp)
+            {
+                AudioLogger.WriteLog(exp, "Player '" + m_playerName + "' start error");
+                m_playerDone = true;
+            }
         }
         /// <summary>
         /// Shift playback buffer
