@@ -312,6 +312,19 @@ namespace GALVETIX.Audio.Tests
 		}
 
 		[Fact]
+		public void WasapiInitAgainOnMissingDeviceIsNotFound()
+		{
+			using (var player = WasapiPlayer("Speaker"))
+			using (var recorder = new WaveIn.WaveInWasapi())
+			{
+				recorder.Init("Mic");
+				var e = Assert.Throws<TargetInvocationException>(() => player.GetType().GetMethod("Init").Invoke(player, new object[] { "No Such Device" }));
+				Assert.EndsWith("Not found", e.InnerException.Message);
+				Assert.EndsWith("Not found", Assert.Throws<Exception>(() => recorder.Init("No Such Device")).Message);
+			}
+		}
+
+		[Fact]
 		public void SystemVolumeRoundTrip()
 		{
 			var speaker = AudioDeviceInfo.FindPlayer("Speaker");

@@ -142,6 +142,7 @@ namespace GALVETIX.Audio.WaveIn
                 // сбрасываем информацию о рекордере
                 m_recorderName = string.Empty;
                 m_recorderId = Guid.Empty;
+                m_audioClient = null;
 
                 // если наименование рекордера указано
                 if (!string.IsNullOrEmpty(recorderName))

@@ -226,6 +226,7 @@ namespace GALVETIX.Audio.WaveOut
 				// сбрасываем информацию о плеере
 				m_playerName = string.Empty;
 				m_playerId = Guid.Empty;
+				m_audioClient = null;
 
 				// если наименование плеера указано
 				if (!string.IsNullOrEmpty(playerName))
