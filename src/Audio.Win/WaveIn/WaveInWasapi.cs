@@ -142,6 +142,7 @@ namespace GALVETIX.Audio.WaveIn
                 // сбрасываем информацию о рекордере
                 m_recorderName = string.Empty;
                 m_recorderId = Guid.Empty;
+                m_audioClient = null;
 
                 // если наименование рекордера указано
                 if (!string.IsNullOrEmpty(recorderName))
@@ -248,6 +249,21 @@ namespace GALVETIX.Audio.WaveIn
 
                 // освобождаем задачу рекордера
                 m_workTask = null;
+
+                // останавливаем и освобождаем аудио клиент рекордера
+                if (m_audioClient != null)
+                {
+                    try
+                    {
+                        m_audioClient.Stop();
+                    }
+                    catch { }
+                    finally
+                    {
+                        m_audioClient.Dispose();
+                        m_audioClient = null;
+                    }
+                }
 
                 // освобождаем объект состояния перекачки данных
                 if (m_recordDoneEvent != null)

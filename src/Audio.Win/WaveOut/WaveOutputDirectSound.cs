@@ -188,6 +188,11 @@ namespace GALVETIX.Audio.WaveOut
         public void Open()
         {
             m_dataPlayed = false;
+            lock (m_playerData)
+            {
+                m_playerData.Clear();
+                m_bufferOffset = 0;
+            }
             m_playerOpen = true;
         }
         public void Close()
@@ -215,20 +220,20 @@ namespace GALVETIX.Audio.WaveOut
 
             int offset = 0;
             int cnt;
-            while (offset < data.Length)
+            lock (m_playerData)
             {
-                cnt = Math.Min(m_dataBuffer.Length - m_bufferOffset, data.Length - offset);
-                System.Buffer.BlockCopy(data, offset, m_dataBuffer, m_bufferOffset, cnt);
-                offset += cnt;
-                m_bufferOffset += cnt;
-                if (m_bufferOffset >= m_dataBuffer.Length)
+                while (offset < data.Length)
                 {
-                    lock (m_playerData)
+                    cnt = Math.Min(m_dataBuffer.Length - m_bufferOffset, data.Length - offset);
+                    System.Buffer.BlockCopy(data, offset, m_dataBuffer, m_bufferOffset, cnt);
+                    offset += cnt;
+                    m_bufferOffset += cnt;
+                    if (m_bufferOffset >= m_dataBuffer.Length)
                     {
                         m_playerData.Enqueue(m_dataBuffer);
+                        m_dataBuffer = new byte[m_blockSize];
+                        m_bufferOffset = 0;
                     }
-                    m_dataBuffer = new byte[m_blockSize];
-                    m_bufferOffset = 0;
                 }
             }
         }
@@ -248,7 +253,11 @@ namespace GALVETIX.Audio.WaveOut
                 m_playCurPosition = 0;
                 m_buffer.Play(0, BufferPlayFlags.Looping);
             }
-            catch { }
+            catch (Exception exp)
+            {
+                AudioLogger.WriteLog(exp, "Player '" + m_playerName + "' start error");
+                m_playerDone = true;
+            }
         }
         /// <summary>
         /// Shift playback buffer
@@ -257,6 +266,7 @@ namespace GALVETIX.Audio.WaveOut
         {
             try
             {
+                if (m_buffer.Status.BufferLost) startPlayBuffer(); // Lost buffer: restore and play it again
                 int pos = m_playCurPosition + m_blockSize;
                 if (pos == m_playBufferSize) pos = 0;
                 byte[] data;
@@ -320,8 +330,11 @@ namespace GALVETIX.Audio.WaveOut
                         if (!m_playerOpen)
                         {
                             playing = false;
-                            m_playerData.Clear();
-                            m_bufferOffset = 0;
+                            lock (m_playerData)
+                            {
+                                m_playerData.Clear();
+                                m_bufferOffset = 0;
+                            }
                             stopPlayBuffer();
                         }
                         else
@@ -341,8 +354,6 @@ namespace GALVETIX.Audio.WaveOut
                         if (m_playerOpen)
                         {
                             playing = true;
-                            m_playerData.Clear();
-                            m_bufferOffset = 0;
                             m_dataPlayed = false;
                             startPlayBuffer();
                         }
