@@ -175,6 +175,7 @@ namespace GALVETIX.Audio
                 {
                     try
                     {
+                        if (m_thread == Thread.CurrentThread) return (new StackTrace(false));
                         m_thread.Suspend();
                         try
                         {

@@ -110,6 +110,7 @@ namespace GALVETIX.Audio.Utils
 				{
 					try
 					{
+						if (m_thread == Thread.CurrentThread) return new StackTrace(false);
 						m_thread.Suspend();
 						try
 						{

@@ -73,5 +73,23 @@ namespace GALVETIX.Audio.Tests
 				waitFor(() => ticks >= 2);
 			}
 		}
+
+		[Fact]
+		public void DumpThreadsFromATracedThreadReturns()
+		{
+			AudioThreadManager.TraceMode = true;
+			ThreadManager.TraceMode = true;
+			string audioDump = null;
+			var thread = AudioThreadManager.StartThread("audio-dump-thread", () => audioDump = AudioThreadManager.DumpThreads());
+			var sb = new StringBuilder();
+			var task = ThreadManager.StartTask("task-dump-thread", () => ThreadManager.DumpThreads(sb));
+			// a dump that hangs keeps the trace lock, so trace mode is switched off only after both returned
+			Assert.True(thread.Join(30000), "AudioThreadManager.DumpThreads hangs on its own thread");
+			Assert.True(task.Wait(30000), "ThreadManager.DumpThreads hangs on its own thread");
+			AudioThreadManager.TraceMode = false;
+			ThreadManager.TraceMode = false;
+			Assert.Contains("audio-dump-thread", audioDump);
+			Assert.Contains("task-dump-thread", sb.ToString());
+		}
 	}
 }
