@@ -376,16 +376,18 @@ namespace GALVETIX.Audio
         /// </summary>        
         public static List<AudioDeviceInfo> GetPlayers()
         {
-            if (m_players == null) {
+            List<AudioDeviceInfo> players = m_players;
+            if (players == null) {
                 using (LockManager.LockItem item = LockManager.Lock(m_syncRoot, new TimeSpan(0, 0, 1), "AudioDeviceInfo.SyncRoot")) {
                     //doporučuje se double-check locking
                     if (m_players == null) {
                         RefreshPlayers();
                     }
+                    players = m_players;
                 }
             }
 
-            return new List<AudioDeviceInfo>(m_players);
+            return new List<AudioDeviceInfo>(players);
         }
 
         public static AudioDeviceInfo FindPlayer(string name)
@@ -405,11 +407,12 @@ namespace GALVETIX.Audio
         public static AudioDeviceInfo FindPlayerWithDefault(string name)
         {
             if (string.IsNullOrEmpty(name)) {
-                if (m_players == null) {
-                    GetPlayers();
+                List<AudioDeviceInfo> players = m_players;
+                if (players == null) {
+                    players = GetPlayers();
                 }
-                if (m_players.Count > 0) {
-                    return m_players[0];
+                if (players.Count > 0) {
+                    return players[0];
                 }
                 return null;
             }
@@ -569,17 +572,19 @@ namespace GALVETIX.Audio
         /// </summary>        
         public static List<AudioDeviceInfo> GetRecorders()
         {
-            if (m_recorders == null) {
+            List<AudioDeviceInfo> recorders = m_recorders;
+            if (recorders == null) {
                 using (LockManager.LockItem item = LockManager.Lock(m_syncRoot, new TimeSpan(0, 0, 1), "AudioDeviceInfo.SyncRoot")) {
                     //doporučuje se double-check locking
                     if (m_recorders == null) {
                         RefreshRecorders();
                     }
+                    recorders = m_recorders;
                 }
             }
 
 
-            return new List<AudioDeviceInfo>(m_recorders);
+            return new List<AudioDeviceInfo>(recorders);
         }
 
         public static AudioDeviceInfo FindRecorder(string name)
@@ -599,11 +604,12 @@ namespace GALVETIX.Audio
         public static AudioDeviceInfo FindRecorderWithDefault(string name)
         {
             if (string.IsNullOrEmpty(name)) {
-                if (m_recorders == null) {
-                    GetRecorders();
+                List<AudioDeviceInfo> recorders = m_recorders;
+                if (recorders == null) {
+                    recorders = GetRecorders();
                 }
-                if (m_recorders.Count > 0) {
-                    return m_recorders[0];
+                if (recorders.Count > 0) {
+                    return recorders[0];
                 }
                 return null;
             }
