@@ -327,6 +327,7 @@ namespace GALVETIX.Audio
             catch {
                 uninitializeDeviceManager();
                 initializeDeviceManager();
+                players.Clear();
                 loadNAudioPlayersEx(players, ref defaultPlayer);
             }
         }
@@ -523,6 +524,7 @@ namespace GALVETIX.Audio
             catch {
                 uninitializeDeviceManager();
                 initializeDeviceManager();
+                recorders.Clear();
                 loadNAudioRecordersEx(recorders, ref defaultRecorder);
             }
         }
