@@ -222,7 +222,9 @@ namespace GALVETIX.Audio
                         OnDevicesChanged(EventArgs.Empty);
                     }
                 }
-                catch { }
+                catch (Exception ex) {
+                    AudioLogger.WriteLog(ex, "Refresh audio devices error");
+                }
             });
         }
 
