@@ -43,8 +43,9 @@ namespace GALVETIX.Audio
                     {
                         method();
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        AudioLogger.WriteLog(ex, "Thread '" + name + "' exit by error");
                     }
                 }
                 finally

@@ -171,7 +171,7 @@ namespace GALVETIX.Audio.Utils
 				{
 					method();
 				}
-				catch { }
+				catch (Exception ex) { AudioLogger.WriteLog(ex, "Thread '" + name + "' exit by error"); }
 				finally
 				{
 					traceThreadStop();
@@ -207,7 +207,7 @@ namespace GALVETIX.Audio.Utils
 				{
 					method();
 				}
-				catch { }
+				catch (Exception ex) { AudioLogger.WriteLog(ex, "Thread '" + name + "' exit by error"); }
 				finally
 				{
 					traceThreadStop();
@@ -237,7 +237,7 @@ namespace GALVETIX.Audio.Utils
 				{
 					method();
 				}
-				catch { }
+				catch (Exception ex) { AudioLogger.WriteLog(ex, "Timer '" + name + "' error"); }
 				finally
 				{
 					traceThreadStop();

@@ -75,6 +75,32 @@ namespace GALVETIX.Audio.Tests
 		}
 
 		[Fact]
+		public void ThreadManagersLogAnErrorOfTheirThreads()
+		{
+			var logged = new StringBuilder();
+			EventHandler<AudioLogEventArgs> handler = (s, e) => { lock (logged) logged.AppendLine(e.Message); };
+			AudioLogger.AudioEvent += handler;
+			try
+			{
+				var thread = AudioThreadManager.StartThread("audio-error-thread", () => { throw new Exception("audio thread failed"); });
+				var task = ThreadManager.StartTask("task-error-thread", () => { throw new Exception("task failed"); });
+				Assert.True(thread.Join(30000));
+				Assert.True(task.Wait(30000));
+			}
+			finally
+			{
+				AudioLogger.AudioEvent -= handler;
+			}
+			lock (logged)
+			{
+				Assert.Contains("audio-error-thread", logged.ToString());
+				Assert.Contains("audio thread failed", logged.ToString());
+				Assert.Contains("task-error-thread", logged.ToString());
+				Assert.Contains("task failed", logged.ToString());
+			}
+		}
+
+		[Fact]
 		public void DumpThreadsFromATracedThreadReturns()
 		{
 			AudioThreadManager.TraceMode = true;
