@@ -20,7 +20,7 @@ namespace GALVETIX.Audio
         public static bool TraceMode
         {
             get { return m_traceMode; }
-            set { m_traceMode = value; }
+            set { if (m_traceMode != value) { m_traceMode = value; lock (m_syncRoot) { m_threads.Clear(); } } }
         }
 
         public static Thread CreateThread(string name, Action method)

@@ -75,6 +75,28 @@ namespace GALVETIX.Audio.Tests
 		}
 
 		[Fact]
+		public void AudioThreadEndedWhileTraceModeWasOffIsNotDumped()
+		{
+			var release = new ManualResetEvent(false);
+			AudioThreadManager.TraceMode = true;
+			try
+			{
+				var thread = AudioThreadManager.StartThread("audio-untraced-end", () => release.WaitOne());
+				waitFor(() => AudioThreadManager.DumpThreads().Contains("audio-untraced-end"));
+				AudioThreadManager.TraceMode = false;
+				release.Set();
+				Assert.True(thread.Join(30000));
+				AudioThreadManager.TraceMode = true;
+				Assert.DoesNotContain("audio-untraced-end", AudioThreadManager.DumpThreads());
+			}
+			finally
+			{
+				release.Set();
+				AudioThreadManager.TraceMode = false;
+			}
+		}
+
+		[Fact]
 		public void ThreadManagersLogAnErrorOfTheirThreads()
 		{
 			var logged = new StringBuilder();
