@@ -105,7 +105,10 @@ namespace GALVETIX.Audio.Dspini
                     }
                 }
             }
-            catch { }
+            catch (Exception exc)
+            {
+                GALVETIX.Audio.AudioLogger.WriteLog(exc, "AGC filter error");
+            }
             finally
             {
                 pin.Free();
