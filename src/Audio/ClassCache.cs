@@ -55,7 +55,10 @@ namespace GALVETIX.Audio
             T res = (T)list[0];
             list.RemoveAt(0);
 
-            m_refreshEvent.Set();
+            lock (m_cache)
+            {
+              m_refreshEvent.Set();
+            }
             return res;
           }
         }
