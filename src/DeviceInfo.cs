@@ -362,15 +362,17 @@ namespace GALVETIX.Audio
         public static AudioDeviceInfo DefaultPlayer
         {
             get {
-                if (m_defaultPlayer == null) {
+                AudioDeviceInfo defaultPlayer = m_defaultPlayer;
+                if (defaultPlayer == null) {
                     using (LockManager.LockItem item = LockManager.Lock(m_syncRoot, new TimeSpan(0, 0, 1), "AudioDeviceInfo.SyncRoot")) {
                         //doporučuje se double-check locking
                         if (m_defaultPlayer == null) {
                             RefreshPlayers();
                         }
+                        defaultPlayer = m_defaultPlayer;
                     }
                 }
-                return m_defaultPlayer;
+                return defaultPlayer;
             }
         }
 
@@ -559,15 +561,17 @@ namespace GALVETIX.Audio
         public static AudioDeviceInfo DefaultRecorder
         {
             get {
-                if (m_defaultRecorder == null) {
+                AudioDeviceInfo defaultRecorder = m_defaultRecorder;
+                if (defaultRecorder == null) {
                     using (LockManager.LockItem item = LockManager.Lock(m_syncRoot, new TimeSpan(0, 0, 1), "AudioDeviceInfo.SyncRoot")) {
                         //doporučuje se double-check locking
                         if (m_defaultRecorder == null) {
                             RefreshRecorders();
                         }
+                        defaultRecorder = m_defaultRecorder;
                     }
                 }
-                return m_defaultRecorder;
+                return defaultRecorder;
             }
         }
 
