@@ -222,7 +222,9 @@ namespace GALVETIX.Audio
                         OnDevicesChanged(EventArgs.Empty);
                     }
                 }
-                catch { }
+                catch (Exception ex) {
+                    AudioLogger.WriteLog(ex, "Refresh audio devices error");
+                }
             });
         }
 
@@ -327,6 +329,7 @@ namespace GALVETIX.Audio
             catch {
                 uninitializeDeviceManager();
                 initializeDeviceManager();
+                players.Clear();
                 loadNAudioPlayersEx(players, ref defaultPlayer);
             }
         }
@@ -359,15 +362,17 @@ namespace GALVETIX.Audio
         public static AudioDeviceInfo DefaultPlayer
         {
             get {
-                if (m_defaultPlayer == null) {
+                AudioDeviceInfo defaultPlayer = m_defaultPlayer;
+                if (defaultPlayer == null) {
                     using (LockManager.LockItem item = LockManager.Lock(m_syncRoot, new TimeSpan(0, 0, 1), "AudioDeviceInfo.SyncRoot")) {
                         //doporučuje se double-check locking
                         if (m_defaultPlayer == null) {
                             RefreshPlayers();
                         }
+                        defaultPlayer = m_defaultPlayer;
                     }
                 }
-                return m_defaultPlayer;
+                return defaultPlayer;
             }
         }
 
@@ -376,16 +381,18 @@ namespace GALVETIX.Audio
         /// </summary>        
         public static List<AudioDeviceInfo> GetPlayers()
         {
-            if (m_players == null) {
+            List<AudioDeviceInfo> players = m_players;
+            if (players == null) {
                 using (LockManager.LockItem item = LockManager.Lock(m_syncRoot, new TimeSpan(0, 0, 1), "AudioDeviceInfo.SyncRoot")) {
                     //doporučuje se double-check locking
                     if (m_players == null) {
                         RefreshPlayers();
                     }
+                    players = m_players;
                 }
             }
 
-            return new List<AudioDeviceInfo>(m_players);
+            return new List<AudioDeviceInfo>(players);
         }
 
         public static AudioDeviceInfo FindPlayer(string name)
@@ -405,11 +412,12 @@ namespace GALVETIX.Audio
         public static AudioDeviceInfo FindPlayerWithDefault(string name)
         {
             if (string.IsNullOrEmpty(name)) {
-                if (m_players == null) {
-                    GetPlayers();
+                List<AudioDeviceInfo> players = m_players;
+                if (players == null) {
+                    players = GetPlayers();
                 }
-                if (m_players.Count > 0) {
-                    return m_players[0];
+                if (players.Count > 0) {
+                    return players[0];
                 }
                 return null;
             }
@@ -520,6 +528,7 @@ namespace GALVETIX.Audio
             catch {
                 uninitializeDeviceManager();
                 initializeDeviceManager();
+                recorders.Clear();
                 loadNAudioRecordersEx(recorders, ref defaultRecorder);
             }
         }
@@ -552,15 +561,17 @@ namespace GALVETIX.Audio
         public static AudioDeviceInfo DefaultRecorder
         {
             get {
-                if (m_defaultRecorder == null) {
+                AudioDeviceInfo defaultRecorder = m_defaultRecorder;
+                if (defaultRecorder == null) {
                     using (LockManager.LockItem item = LockManager.Lock(m_syncRoot, new TimeSpan(0, 0, 1), "AudioDeviceInfo.SyncRoot")) {
                         //doporučuje se double-check locking
                         if (m_defaultRecorder == null) {
                             RefreshRecorders();
                         }
+                        defaultRecorder = m_defaultRecorder;
                     }
                 }
-                return m_defaultRecorder;
+                return defaultRecorder;
             }
         }
 
@@ -569,17 +580,19 @@ namespace GALVETIX.Audio
         /// </summary>        
         public static List<AudioDeviceInfo> GetRecorders()
         {
-            if (m_recorders == null) {
+            List<AudioDeviceInfo> recorders = m_recorders;
+            if (recorders == null) {
                 using (LockManager.LockItem item = LockManager.Lock(m_syncRoot, new TimeSpan(0, 0, 1), "AudioDeviceInfo.SyncRoot")) {
                     //doporučuje se double-check locking
                     if (m_recorders == null) {
                         RefreshRecorders();
                     }
+                    recorders = m_recorders;
                 }
             }
 
 
-            return new List<AudioDeviceInfo>(m_recorders);
+            return new List<AudioDeviceInfo>(recorders);
         }
 
         public static AudioDeviceInfo FindRecorder(string name)
@@ -599,11 +612,12 @@ namespace GALVETIX.Audio
         public static AudioDeviceInfo FindRecorderWithDefault(string name)
         {
             if (string.IsNullOrEmpty(name)) {
-                if (m_recorders == null) {
-                    GetRecorders();
+                List<AudioDeviceInfo> recorders = m_recorders;
+                if (recorders == null) {
+                    recorders = GetRecorders();
                 }
-                if (m_recorders.Count > 0) {
-                    return m_recorders[0];
+                if (recorders.Count > 0) {
+                    return recorders[0];
                 }
                 return null;
             }

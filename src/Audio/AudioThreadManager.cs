@@ -20,7 +20,7 @@ namespace GALVETIX.Audio
         public static bool TraceMode
         {
             get { return m_traceMode; }
-            set { m_traceMode = value; }
+            set { if (m_traceMode != value) { m_traceMode = value; lock (m_syncRoot) { m_threads.Clear(); } } }
         }
 
         public static Thread CreateThread(string name, Action method)
@@ -43,8 +43,9 @@ namespace GALVETIX.Audio
                     {
                         method();
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        AudioLogger.WriteLog(ex, "Thread '" + name + "' exit by error");
                     }
                 }
                 finally
@@ -175,6 +176,7 @@ namespace GALVETIX.Audio
                 {
                     try
                     {
+                        if (m_thread == Thread.CurrentThread) return (new StackTrace(false));
                         m_thread.Suspend();
                         try
                         {

@@ -110,6 +110,7 @@ namespace GALVETIX.Audio.Utils
 				{
 					try
 					{
+						if (m_thread == Thread.CurrentThread) return new StackTrace(false);
 						m_thread.Suspend();
 						try
 						{
@@ -170,7 +171,7 @@ namespace GALVETIX.Audio.Utils
 				{
 					method();
 				}
-				catch { }
+				catch (Exception ex) { AudioLogger.WriteLog(ex, "Thread '" + name + "' exit by error"); }
 				finally
 				{
 					traceThreadStop();
@@ -206,7 +207,7 @@ namespace GALVETIX.Audio.Utils
 				{
 					method();
 				}
-				catch { }
+				catch (Exception ex) { AudioLogger.WriteLog(ex, "Thread '" + name + "' exit by error"); }
 				finally
 				{
 					traceThreadStop();
@@ -236,7 +237,7 @@ namespace GALVETIX.Audio.Utils
 				{
 					method();
 				}
-				catch { }
+				catch (Exception ex) { AudioLogger.WriteLog(ex, "Timer '" + name + "' error"); }
 				finally
 				{
 					traceThreadStop();

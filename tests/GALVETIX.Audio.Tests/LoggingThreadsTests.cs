@@ -73,5 +73,71 @@ namespace GALVETIX.Audio.Tests
 				waitFor(() => ticks >= 2);
 			}
 		}
+
+		[Fact]
+		public void AudioThreadEndedWhileTraceModeWasOffIsNotDumped()
+		{
+			var release = new ManualResetEvent(false);
+			AudioThreadManager.TraceMode = true;
+			try
+			{
+				var thread = AudioThreadManager.StartThread("audio-untraced-end", () => release.WaitOne());
+				waitFor(() => AudioThreadManager.DumpThreads().Contains("audio-untraced-end"));
+				AudioThreadManager.TraceMode = false;
+				release.Set();
+				Assert.True(thread.Join(30000));
+				AudioThreadManager.TraceMode = true;
+				Assert.DoesNotContain("audio-untraced-end", AudioThreadManager.DumpThreads());
+			}
+			finally
+			{
+				release.Set();
+				AudioThreadManager.TraceMode = false;
+			}
+		}
+
+		[Fact]
+		public void ThreadManagersLogAnErrorOfTheirThreads()
+		{
+			var logged = new StringBuilder();
+			EventHandler<AudioLogEventArgs> handler = (s, e) => { lock (logged) logged.AppendLine(e.Message); };
+			AudioLogger.AudioEvent += handler;
+			try
+			{
+				var thread = AudioThreadManager.StartThread("audio-error-thread", () => { throw new Exception("audio thread failed"); });
+				var task = ThreadManager.StartTask("task-error-thread", () => { throw new Exception("task failed"); });
+				Assert.True(thread.Join(30000));
+				Assert.True(task.Wait(30000));
+			}
+			finally
+			{
+				AudioLogger.AudioEvent -= handler;
+			}
+			lock (logged)
+			{
+				Assert.Contains("audio-error-thread", logged.ToString());
+				Assert.Contains("audio thread failed", logged.ToString());
+				Assert.Contains("task-error-thread", logged.ToString());
+				Assert.Contains("task failed", logged.ToString());
+			}
+		}
+
+		[Fact]
+		public void DumpThreadsFromATracedThreadReturns()
+		{
+			AudioThreadManager.TraceMode = true;
+			ThreadManager.TraceMode = true;
+			string audioDump = null;
+			var thread = AudioThreadManager.StartThread("audio-dump-thread", () => audioDump = AudioThreadManager.DumpThreads());
+			var sb = new StringBuilder();
+			var task = ThreadManager.StartTask("task-dump-thread", () => ThreadManager.DumpThreads(sb));
+			// a dump that hangs keeps the trace lock, so trace mode is switched off only after both returned
+			Assert.True(thread.Join(30000), "AudioThreadManager.DumpThreads hangs on its own thread");
+			Assert.True(task.Wait(30000), "ThreadManager.DumpThreads hangs on its own thread");
+			AudioThreadManager.TraceMode = false;
+			ThreadManager.TraceMode = false;
+			Assert.Contains("audio-dump-thread", audioDump);
+			Assert.Contains("task-dump-thread", sb.ToString());
+		}
 	}
 }
